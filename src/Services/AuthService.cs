@@ -52,6 +52,10 @@ public static class AuthService
 
     public static Task<AuthResult> RegisterAsync(string email, string password, bool consent, string? username = null) => PostAuth("/api/register", new { email, password, consent, username });
 
+    [Obsolete("Le serveur enregistre lui-même la version de la politique en vigueur : préférer RegisterAsync(email, password, consent, username).")]
+    public static Task<AuthResult> RegisterAsync(string email, string password, bool consent, string? consentPolicyVersion, string? username = null)
+        => PostAuth("/api/register", new { email, password, consent, consentPolicyVersion, username });
+
     /// <summary>
     /// The response body must be JSON even on error statuses; a non-JSON body throws and is
     /// reported as an unreachable server, with the exception message appended.

@@ -1,0 +1,8 @@
+using LansaNex.Services;
+
+namespace LansaNex.Native;
+
+public static class AppInfo
+{
+    public static string Version => AppVersion.Current;
+}
