@@ -13,6 +13,7 @@ public static class StubServer
         store ??= new Store();
         app.MapAuth(store);
         app.MapUpdate(store);
+        app.MapCloud(store);
         return app;
     }
 }
