@@ -112,9 +112,10 @@ public static class MemoryService
         {
             char letter = Path.GetPathRoot(Environment.SystemDirectory)![0];
             using var parts = new ManagementObjectSearcher(@"root\Microsoft\Windows\Storage",
-                $"SELECT DiskNumber FROM MSFT_Partition WHERE DriveLetter = '{letter}'");
+                "SELECT DiskNumber, DriveLetter FROM MSFT_Partition");
             foreach (ManagementObject p in parts.Get())
             {
+                if (char.ToUpperInvariant(Convert.ToChar(p["DriveLetter"])) != char.ToUpperInvariant(letter)) continue;
                 using var disks = new ManagementObjectSearcher(@"root\Microsoft\Windows\Storage",
                     $"SELECT MediaType FROM MSFT_PhysicalDisk WHERE DeviceId = '{Convert.ToUInt32(p["DiskNumber"])}'");
                 // MediaType : 3 = HDD, 4 = SSD, 5 = SCM, 0 = non précisé.
