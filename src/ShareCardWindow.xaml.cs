@@ -7,15 +7,15 @@ namespace LansaNex
 {
     public partial class ShareCardWindow : Window
     {
-        public ShareCardWindow(string title, string subtitle,
-                               string v1, string l1, string v2, string l2, string v3, string l3)
+        public ShareCardWindow(string headline, string subline,
+                               string bigValue, string bigLabel, string smallValue, string smallLabel, string actionTitle, string actionHint)
         {
             InitializeComponent();
-            CardTitle.Text = title;
-            CardSubtitle.Text = subtitle;
-            Stat1Value.Text = v1; Stat1Label.Text = l1;
-            Stat2Value.Text = v2; Stat2Label.Text = l2;
-            Stat3Value.Text = v3; Stat3Label.Text = l3;
+            CardTitle.Text = headline;
+            CardSubtitle.Text = subline;
+            Stat1Value.Text = bigValue; Stat1Label.Text = bigLabel;
+            Stat2Value.Text = smallValue; Stat2Label.Text = smallLabel;
+            Stat3Value.Text = actionTitle; Stat3Label.Text = actionHint;
             CardDate.Text = DateTime.Now.ToString("d MMMM yyyy 'à' HH:mm");
         }
 

@@ -702,8 +702,8 @@ namespace LansaNex.Views
             using var busy = BusyState.Enter(label);
             try
             {
-                // A restore point is requested before the preset is applied.
-                var r = await QuickOptimize.ApplyAsync(preset, createRestorePoint: true);
+                // ApplyAsync always creates a restore point first; its flag asks for the RAM clean too.
+                var r = await QuickOptimize.ApplyAsync(preset, cleanRam: true);
                 try { _ = CloudService.LogHistoryAsync("optimize", label + " (diagnostic)", r.Summary); } catch { }
                 // When the service returns no summary, the message falls back to the count of
                 // applied settings.
