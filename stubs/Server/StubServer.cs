@@ -14,6 +14,7 @@ public static class StubServer
         app.MapAuth(store);
         app.MapUpdate(store);
         app.MapCloud(store);
+        app.MapGames(store);
         return app;
     }
 }
