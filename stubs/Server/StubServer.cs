@@ -12,6 +12,8 @@ public static class StubServer
         var app = builder.Build();
         store ??= new Store();
         app.MapAuth(store);
+        app.MapUpdate(store);
+        app.MapCloud(store);
         app.MapGames(store);
         return app;
     }
