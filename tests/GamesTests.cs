@@ -114,3 +114,26 @@ public class CustomGamesTests
         Assert.DoesNotContain(CustomGamesService.List(), x => x.Id == g.Id);
     }
 }
+
+public class GameLauncherTests
+{
+    [Fact]
+    public void An_installed_catalogue_game_is_detected_and_resolved_to_its_exe()
+    {
+        var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Roblox", "Versions", "version-1a2b");
+        Directory.CreateDirectory(dir);
+        var exe = Path.Combine(dir, "RobloxPlayerBeta.exe");
+        File.WriteAllText(exe, "");
+        var catalog = GameOptimizerService.GetGames();
+
+        var found = GameLauncherService.DetectAll(catalog);
+
+        Assert.Equal(exe, found["roblox"]);
+        var target = GameLauncherService.Resolve(catalog.First(g => g.Id == "roblox"));
+        Assert.True(target.Ok);
+        Assert.Equal(exe, target.File);
+        var missing = GameLauncherService.Resolve(catalog.First(g => g.Id == "starfield"));
+        Assert.False(missing.Ok);
+        Assert.Contains("introuvable", missing.Error);
+    }
+}

@@ -44,7 +44,7 @@ public static class GameLauncherService
                 l.Add(g);
             }
 
-        foreach (var inst in Installs())
+        foreach (var inst in Installs(catalog))
         {
             if (result.Count == catalog.Count) break;
             IEnumerable<string> files;
@@ -105,7 +105,7 @@ public static class GameLauncherService
     }
 
     /// <summary>
-    /// Le chemin trouvé doit nommer le jeu (id ou premier mot du nom) : un javaw.exe quelconque
+    /// Le chemin (ou nom) doit nommer le jeu (id ou premier mot du nom) : un javaw.exe quelconque
     /// n'est pas Minecraft.
     /// </summary>
     private static bool PathNamesGame(string path, GameProfile g)
@@ -134,10 +134,10 @@ public static class GameLauncherService
         return System.IO.File.Exists(def) ? def : null;
     }
 
-    private static IEnumerable<Install> Installs()
+    private static IEnumerable<Install> Installs(List<GameProfile> catalog)
     {
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        foreach (var i in SteamInstalls().Concat(EpicInstalls()).Concat(UninstallEntries()).Concat(CommonFolders()))
+        foreach (var i in SteamInstalls().Concat(EpicInstalls()).Concat(UninstallEntries(catalog)).Concat(CommonFolders()))
             if (Directory.Exists(i.Folder) && seen.Add(i.Folder.TrimEnd('\\')))
                 yield return i;
     }
@@ -207,8 +207,11 @@ public static class GameLauncherService
         return list;
     }
 
-    /// <summary>InstallLocation des programmes installés (HKLM 64/32 bits, HKCU).</summary>
-    private static IEnumerable<Install> UninstallEntries()
+    /// <summary>
+    /// InstallLocation des programmes installés (HKLM 64/32 bits, HKCU) dont le nom évoque un jeu
+    /// du catalogue : les autres dossiers ne sont pas parcourus.
+    /// </summary>
+    private static IEnumerable<Install> UninstallEntries(List<GameProfile> catalog)
     {
         var list = new List<Install>();
         const string path = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
@@ -223,7 +226,8 @@ public static class GameLauncherService
                     try
                     {
                         using var k = root.OpenSubKey(name);
-                        if (k?.GetValue("InstallLocation") is string loc && loc.Trim().Trim('"') is { Length: > 3 } dir)
+                        if (k?.GetValue("InstallLocation") is string loc && loc.Trim().Trim('"') is { Length: > 3 } dir
+                            && k.GetValue("DisplayName") is string shown && catalog.Any(g => PathNamesGame(shown, g)))
                             list.Add(new Install(dir, null));
                     }
                     catch { }
