@@ -12,6 +12,7 @@ public static class StubServer
         var app = builder.Build();
         store ??= new Store();
         app.MapAuth(store);
+        app.MapAi(store);
         return app;
     }
 }

@@ -1,0 +1,71 @@
+using System.Text.Json.Nodes;
+using LansaNex.Services;
+
+namespace LansaNex.Tests;
+
+/// <summary>The diagnostic's exchange with the backend stand-in, through the app's own client.</summary>
+[Collection("stub")]
+public class AiDiagnosticTests(StubFixture stub)
+{
+    async Task SignUpProAsync() => stub.Store.Find(await stub.SignUpAsync())!.Tier = "Pro";
+
+    static AiDiagnosticResult Machine(double ramUsed, double freePct) => new()
+    {
+        CpuName = "Ryzen 5 5600", GpuName = "RTX 3060", RamTotalGb = 16, RamUsedGb = ramUsed, CpuMflops = 9000, GpuGflops = 4000,
+        Drives = { new AiDrive { Name = "C:", TotalGb = 500, UsedGb = 500 * (100 - freePct) / 100, FreePct = freePct } },
+    };
+
+    static JsonObject Health(params (string status, string title, string action)[] items) => new()
+    {
+        ["health"] = new JsonObject
+        {
+            ["overall"] = 80,
+            ["items"] = new JsonArray(items.Select(i => (JsonNode)new JsonObject
+            { ["category"] = "Sécurité", ["title"] = i.title, ["status"] = i.status, ["detail"] = "…", ["score"] = 20, ["action"] = i.action }).ToArray()),
+        },
+    };
+
+    [Fact]
+    public async Task The_figures_sent_decide_the_score_findings_and_actions()
+    {
+        await SignUpProAsync();
+        var healthy = Machine(ramUsed: 6, freePct: 60);
+        var loaded = Machine(ramUsed: 15.2, freePct: 5);
+
+        Assert.True(await AiDiagnosticService.AskServerAsync(healthy, Health(("good", "Pare-feu", "Protection")), default));
+        Assert.True(await AiDiagnosticService.AskServerAsync(loaded, Health(("bad", "Protection temps réel", "Protection")), default));
+
+        Assert.Equal(100, healthy.HealthScore);
+        Assert.Empty(healthy.Actions);
+        Assert.DoesNotContain("[CRITIQUE]", healthy.Report);
+
+        Assert.True(loaded.HealthScore < healthy.HealthScore);
+        Assert.Equal(new[] { "Memory", "Cleanup", "Protection" }, loaded.Actions);
+        Assert.Contains("[CRITIQUE] **Mémoire saturée**", loaded.Report);
+        Assert.Contains("(Impact Élevé)", loaded.Report);
+        // AiView reads the actions from the report's last line.
+        Assert.Equal("ACTIONS: Memory, Cleanup, Protection", loaded.Report.Split('\n')[^1]);
+    }
+
+    [Fact]
+    public async Task A_free_account_gets_the_servers_refusal_as_the_report()
+    {
+        await stub.SignUpAsync();
+        var res = Machine(ramUsed: 15.2, freePct: 5);
+
+        Assert.False(await AiDiagnosticService.AskServerAsync(res, new JsonObject(), default));
+
+        Assert.Equal("⚠ Analyse IA indisponible : Le diagnostic IA est réservé aux abonnés Pro.", res.Report);
+        Assert.Empty(res.Actions);
+    }
+
+    [Fact]
+    public async Task A_cancelled_request_throws_rather_than_reporting_an_error()
+    {
+        await SignUpProAsync();
+        using var cts = new CancellationTokenSource();
+        cts.Cancel();
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => AiDiagnosticService.AskServerAsync(Machine(6, 60), new JsonObject(), cts.Token));
+    }
+}
