@@ -68,4 +68,17 @@ public class AiDiagnosticTests(StubFixture stub)
 
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => AiDiagnosticService.AskServerAsync(Machine(6, 60), new JsonObject(), cts.Token));
     }
+
+    [Fact]
+    public async Task The_chat_answers_from_the_context_lines_that_match_the_question()
+    {
+        await SignUpProAsync();
+        var context = "## Constats\n- [CRITIQUE] **Mémoire saturée** : 15,2 / 16,0 Go utilisés (95 %).\n"
+                    + "- [ALERTE] **Espace disque faible** — C: n'a plus que 15 % d'espace libre.\n\n[Données PC]\nScore santé : 62/100";
+
+        var answer = await CloudService.AiChatAsync("Pourquoi ma mémoire est pleine ?", context);
+
+        Assert.Contains("Mémoire saturée", answer);
+        Assert.DoesNotContain("disque", answer);
+    }
 }

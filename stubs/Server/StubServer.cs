@@ -13,6 +13,9 @@ public static class StubServer
         store ??= new Store();
         app.MapAuth(store);
         app.MapAi(store);
+        app.MapUpdate(store);
+        app.MapCloud(store);
+        app.MapGames(store);
         return app;
     }
 }
