@@ -32,9 +32,10 @@ public static class ValvovelScanService
     // Extensions de documents qu'un exécutable imite (« facture.pdf.exe »).
     static readonly HashSet<string> DocExt = new(StringComparer.OrdinalIgnoreCase)
         { ".pdf", ".doc", ".docx", ".xls", ".xlsx", ".txt", ".jpg", ".jpeg", ".png", ".mp4", ".mp3", ".zip", ".rar" };
-    // Hôtes qui exécutent une commande ou un script passé en argument.
-    static readonly HashSet<string> Hosts = new(StringComparer.OrdinalIgnoreCase)
-        { "wscript.exe", "cscript.exe", "mshta.exe", "powershell.exe", "pwsh.exe", "cmd.exe", "rundll32.exe", "regsvr32.exe" };
+    // Hôtes qui exécutent une commande ou un script passé en argument, et ceux qui chargent une DLL.
+    static readonly HashSet<string> ScriptHosts = new(StringComparer.OrdinalIgnoreCase)
+        { "wscript", "cscript", "mshta", "powershell", "pwsh", "cmd" };
+    static readonly HashSet<string> DllHosts = new(StringComparer.OrdinalIgnoreCase) { "rundll32", "regsvr32" };
 
     const int MaxTempFindings = 20;
 
@@ -77,16 +78,18 @@ public static class ValvovelScanService
     static ScanFinding? Evaluate(string name, string source, string cmd)
     {
         var (file, args) = SplitCommand(cmd);
-        bool host = Hosts.Contains(Path.GetFileName(file));
-        if (host)
+        bool scriptHost = ScriptHosts.Contains(Path.GetFileNameWithoutExtension(file));
+        if (scriptHost || DllHosts.Contains(Path.GetFileNameWithoutExtension(file)))
         {
             // Commande encodée ou téléchargée : l'astuce classique pour cacher ce qui s'exécute.
             if (Regex.IsMatch(args, @"(^|\s)[-/]e(nc|ncodedcommand)?\s", RegexOptions.IgnoreCase) || args.Contains("http", StringComparison.OrdinalIgnoreCase))
                 return new ScanFinding { Severity = "danger", Title = "Commande cachée au démarrage : " + name,
                     Detail = source + " — " + Path.GetFileName(file) + " lance une commande encodée ou téléchargée depuis Internet, une technique courante des logiciels malveillants.",
                     Path = PayloadOf(args) ?? "" };
-            // Le fichier réellement lancé est celui passé à l'hôte.
-            file = PayloadOf(args) ?? file;
+            // Le fichier réellement lancé est celui passé à l'hôte ; sans fichier, c'est une commande en ligne.
+            var payload = PayloadOf(args);
+            if (payload == null) return scriptHost ? Script(name, source, cmd, "") : null;
+            file = payload;
         }
         if (!Path.IsPathRooted(file)) return null;   // nom seul (ex. ctfmon.exe) : résolu par Windows
 
@@ -99,16 +102,20 @@ public static class ValvovelScanService
         if (DoubleExtension(file))
             return new ScanFinding { Severity = "danger", Title = "Extension trompeuse au démarrage : " + name,
                 Detail = source + " — " + file + " se fait passer pour un document mais c'est un programme.", Path = file };
-        if (host || ScriptExt.Contains(Path.GetExtension(file)))
-            return new ScanFinding { Severity = "warn", Title = "Script lancé au démarrage : " + name,
-                Detail = source + " — " + cmd.Trim() + ". Vérifiez que vous savez d'où il vient.", Path = file };
+        if (scriptHost || ScriptExt.Contains(Path.GetExtension(file))) return Script(name, source, cmd, file);
         if (UserWritable(file) && !IsSigned(file))
             return new ScanFinding { Severity = "warn", Title = "Programme non signé au démarrage : " + name,
                 Detail = source + " — " + file + " est installé hors de Program Files et sans signature numérique de l'éditeur.", Path = file };
         return null;
     }
 
-    /// <summary>Sépare le programme de ses arguments (guillemets, sinon jusqu'à la première extension connue).</summary>
+    static ScanFinding Script(string name, string source, string cmd, string file) => new()
+    {
+        Severity = "warn", Title = "Script lancé au démarrage : " + name,
+        Detail = source + " — " + cmd.Trim() + ". Vérifiez que vous savez d'où il vient.", Path = file
+    };
+
+    /// <summary>Sépare le programme de ses arguments : guillemets, hôte de script, sinon jusqu'à la première extension connue.</summary>
     static (string file, string args) SplitCommand(string cmd)
     {
         cmd = Environment.ExpandEnvironmentVariables(cmd ?? "").Trim();
@@ -117,10 +124,13 @@ public static class ValvovelScanService
             int end = cmd.IndexOf('"', 1);
             if (end > 0) return (cmd[1..end], cmd[(end + 1)..].Trim());
         }
+        int sp = cmd.IndexOf(' ');
+        var first = sp < 0 ? cmd : cmd[..sp];
+        var stem = Path.GetFileNameWithoutExtension(first);
+        if (ScriptHosts.Contains(stem) || DllHosts.Contains(stem)) return (first, sp < 0 ? "" : cmd[(sp + 1)..].Trim());
         var m = Regex.Match(cmd, @"^(.+?\.(exe|com|scr|pif|bat|cmd|vbs|vbe|js|jse|wsf|ps1|hta))(\s|,|$)", RegexOptions.IgnoreCase);
         if (m.Success) return (m.Groups[1].Value, cmd[m.Groups[1].Length..].Trim());
-        int sp = cmd.IndexOf(' ');
-        return sp < 0 ? (cmd, "") : (cmd[..sp], cmd[(sp + 1)..].Trim());
+        return (first, sp < 0 ? "" : cmd[(sp + 1)..].Trim());
     }
 
     /// <summary>Premier fichier exécutable ou script nommé dans les arguments d'un hôte.</summary>
