@@ -11,7 +11,7 @@ public class WinService
     public string? Description { get; init; }
     public bool Aggressive { get; init; }
     /// <summary>Démarrage Windows d'origine, remis par Enable : "auto", "delayed-auto" ou "demand".</summary>
-    public string DefaultStart { get; init; } = "demand";
+    internal string DefaultStart { get; init; } = "demand";
     /// <summary>Lu en direct dans le registre, donc à jour après Disable/Enable.</summary>
     public bool IsDisabled => ServicesService.IsDisabled(Name);
 }
