@@ -81,4 +81,38 @@ public class AiDiagnosticTests(StubFixture stub)
         Assert.Contains("Mémoire saturée", answer);
         Assert.DoesNotContain("disque", answer);
     }
+
+    [Fact]
+    public async Task A_diagnostic_measures_this_pc_gets_the_servers_report_and_logs_its_score()
+    {
+        await SignUpProAsync();
+        var steps = new List<string>();
+
+        var res = await AiDiagnosticService.RunAsync(new Steps(steps), default);
+
+        Assert.StartsWith("## Synthèse", res.Report);
+        Assert.Contains($"**{res.HealthScore}/100**", res.Report);
+        Assert.True(res.CpuMflops > 0);
+        Assert.NotEmpty(res.Drives);
+        Assert.Equal("Analyse par l'IA…", steps[^1]);
+        // AiView's trend reads the score back from the history (logged without waiting).
+        CloudService.HistoryItem? logged = null;
+        for (int i = 0; i < 50 && logged == null; i++, await Task.Delay(100))
+            logged = (await CloudService.GetActivityHistoryAsync()).FirstOrDefault(h => h.Type == "diag_score");
+        Assert.Equal(res.HealthScore, logged?.Value);
+    }
+
+    [Fact]
+    public async Task A_cancelled_diagnostic_returns_an_empty_report_so_the_view_shows_nothing()
+    {
+        using var cts = new CancellationTokenSource();
+        cts.Cancel();
+
+        var res = await AiDiagnosticService.RunAsync(new Steps(new List<string>()), cts.Token);
+
+        Assert.Equal("", res.Report);
+    }
 }
+
+/// <summary>Keeps the progress steps a service reports, in order, without going through a dispatcher.</summary>
+sealed class Steps(List<string> into) : IProgress<string> { public void Report(string v) { lock (into) into.Add(v); } }

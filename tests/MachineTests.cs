@@ -9,7 +9,7 @@ public class MachineTests
     public async Task A_quick_benchmark_gives_cpu_ram_and_disk_figures_and_no_gpu_result_without_one()
     {
         var steps = new List<string>();
-        var r = await BenchmarkService.RunAsync(full: false, new SyncProgress(steps));
+        var r = await BenchmarkService.RunAsync(full: false, new Steps(steps));
 
         Assert.True(r.CpuMulti > 0 && r.CpuSingle > 0);
         Assert.True(r.RamGBps > 0);
@@ -19,8 +19,6 @@ public class MachineTests
         Assert.Equal("Test GPU (calcul)…", steps[^1]);
         Assert.False(BusyState.IsBusy);
     }
-
-    sealed class SyncProgress(List<string> into) : IProgress<string> { public void Report(string v) => into.Add(v); }
 
     [Theory]
     [InlineData("596.49", "576.88", true)]
