@@ -97,6 +97,7 @@ public partial class MainWindow : Window
                 case "Startup": NavStartup.IsChecked = true; break;
                 case "Protection": NavProtection.IsChecked = true; break;
                 case "Disk": NavDisk.IsChecked = true; break;
+                case "DiskHealth": NavDiskHealth.IsChecked = true; break;
                 case "Optimize": NavOneClick.IsChecked = true; break;
                 case "Drivers": NavDrivers.IsChecked = true; break;
                 case "Boost": NavBoost.IsChecked = true; break;
