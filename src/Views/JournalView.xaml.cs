@@ -17,8 +17,9 @@ public partial class JournalView : UserControl, IRefreshable
         InitializeComponent();
         Loaded += (_, _) => Build();
         // The handler on the static Changed event is never removed, so each instance keeps
-        // receiving rebuilds for as long as the log exists.
-        ActivityLog.Changed += Build;
+        // receiving rebuilds for as long as the log exists. Record runs on worker threads too
+        // (game and one-click optimisations), so the rebuild is posted to the UI thread.
+        ActivityLog.Changed += () => Dispatcher.InvokeAsync(Build);
     }
 
     public void Refresh() => Build();
