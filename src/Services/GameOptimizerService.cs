@@ -613,7 +613,8 @@ namespace LansaNex.Services
             // optimisation is in progress.
             _active = g;
             SessionChanged?.Invoke($"🎮 {g.Name} détecté — optimisation…");
-            var res = await GameOptimizerService.OptimizeAsync(g, Aggressive);
+            // The saved Aggressive choice applies only while the tier allows it (Premium).
+            var res = await GameOptimizerService.OptimizeAsync(g, Aggressive && Entitlements.CanAggressive);
             // Revert may be null when nothing was changed; Cleanup handles that case.
             _revert = res.Revert;
             GameNative.SetHighTimerResolution();
