@@ -32,10 +32,10 @@ public partial class AboutView : UserControl
         try
         {
             // A button with no string Tag opens the "/legal" page by default; otherwise its tag is
-            // used as the path under the base address.
+            // used as the path under the site's address (the configured server).
             var tag = (sender as Button)?.Tag as string ?? "/legal";
             // UseShellExecute is needed on .NET 8 so the URL opens in the default browser.
-            Process.Start(new ProcessStartInfo("https://app.example" + tag) { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo(LansaNex.Services.Session.ServerUrl + tag) { UseShellExecute = true });
         }
         catch { }
     }
