@@ -31,9 +31,12 @@ public partial class AccountView : UserControl, IRefreshable
 
     private async System.Threading.Tasks.Task RefreshSubAsync()
     {
+        string? before = Session.Tier;
         await AuthService.RefreshMeAsync();
         TierText.Text = Session.Tier;
         UpdateSubPanel();
+        // A tier changed on the server (payment finished in the browser) reaches the shell too.
+        if (Session.Tier != before) Session.RaiseTierChanged();
     }
 
     private void UpdateSubPanel()
