@@ -83,7 +83,8 @@ public class CloudTests(StubFixture stub)
         Assert.Equal((name, 31000.0, "NVIDIA GeForce RTX 4070"), (me.Username, me.Score, me.Gpu));
         Assert.Equal(Enumerable.Range(1, gpu.Count), gpu.Select(e => e.Rank));
         Assert.Equal(gpu.OrderByDescending(e => e.Score).Select(e => e.Score), gpu.Select(e => e.Score));
-        Assert.Equal(52000.0, Assert.Single(await CloudService.GetLeaderboardAsync("cpu"), e => e.IsMe).Score);
+        var cpu = Assert.Single(await CloudService.GetLeaderboardAsync("cpu"), e => e.IsMe);
+        Assert.Equal((52000.0, SystemInfoService.Get().CpuName), (cpu.Score, cpu.Cpu));
     }
 
     [Fact]
@@ -118,7 +119,7 @@ public class CloudTests(StubFixture stub)
         var owner = stub.Store.Accounts[0].Id;
         lock (stub.Store.Lock)
             for (int i = 0; i < 4; i++)
-                stub.Store.Benches.Add(new(owner, "peer" + Guid.NewGuid(), "PC", "1.4.0", DateTime.UtcNow, 1000 * (i + 1), 100, 10, 100, 100, 100 * (i + 1), model));
+                stub.Store.Benches.Add(new(owner, "peer" + Guid.NewGuid(), "PC", "1.4.0", DateTime.UtcNow, 1000 * (i + 1), 100, 10, 100, 100, 100 * (i + 1), model, ""));
 
         c = await CloudService.GetComparisonAsync();
         Assert.True(c.Ready, c.Reason);

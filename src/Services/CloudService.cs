@@ -273,7 +273,8 @@ public static class CloudService
             diskRead = result.DiskReadMBps,
             diskWrite = result.DiskWriteMBps,
             gpuGflops = result.GpuOk ? result.GpuGFlops : 0,
-            gpu = result.GpuOk ? result.GpuDevice : null
+            gpu = result.GpuOk ? result.GpuDevice : null,
+            cpu = SystemInfoService.Get().CpuName
         });
 
     /// <summary>Benchmarks du compte (tous PC confondus, du plus récent au plus ancien).</summary>

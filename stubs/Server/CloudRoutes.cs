@@ -2,7 +2,7 @@
 // AdminService, served from memory (plans and driver links from data/*.json). Signed in (Bearer):
 //   POST /api/history {type,title,detail,value}      GET /api/history
 //   GET|POST /api/tickets {subject,message}          POST /api/tickets/{id}/reply {text}
-//   POST /api/benchmarks {deviceId,deviceName,appVersion,cpuMulti,cpuSingle,ramGBps,diskRead,diskWrite,gpuGflops,gpu}
+//   POST /api/benchmarks {deviceId,deviceName,appVersion,cpuMulti,cpuSingle,ramGBps,diskRead,diskWrite,gpuGflops,gpu,cpu}
 //   GET /api/benchmarks  GET /api/benchmarks/balance  GET /api/benchmarks/compare
 //   GET|POST /api/profile {username,isPublic}        GET /api/referral   GET /api/billing/portal
 //   POST /api/giftcards/redeem {code}                GET|POST /api/health {score}
@@ -24,7 +24,7 @@ public static class CloudRoutes
     public record TextBody(string? Text);
     public record StatusBody(string? Status);
     public record BenchBody(string? DeviceId, string? DeviceName, string? AppVersion, double CpuMulti, double CpuSingle,
-        double RamGBps, double DiskRead, double DiskWrite, double GpuGflops, string? Gpu);
+        double RamGBps, double DiskRead, double DiskWrite, double GpuGflops, string? Gpu, string? Cpu);
     public record ProfileBody(string? Username, bool IsPublic);
     public record CodeBody(string? Code);
     public record ScoreBody(int Score);
@@ -100,7 +100,7 @@ public static class CloudRoutes
             if (string.IsNullOrWhiteSpace(b.DeviceId)) return Error(400, "Identifiant du PC requis.");
             lock (store.Lock)
                 store.Benches.Add(new(a.Id, b.DeviceId, b.DeviceName ?? "", b.AppVersion ?? "", DateTime.UtcNow, b.CpuMulti, b.CpuSingle,
-                    b.RamGBps, b.DiskRead, b.DiskWrite, b.GpuGflops, (b.Gpu ?? "").Trim()));
+                    b.RamGBps, b.DiskRead, b.DiskWrite, b.GpuGflops, (b.Gpu ?? "").Trim(), (b.Cpu ?? "").Trim()));
             return Ok();
         }));
         app.MapGet("/api/benchmarks", (HttpRequest req) => Signed(store, req, a =>
@@ -165,7 +165,7 @@ public static class CloudRoutes
                     .OrderByDescending(r => cpu ? r.best!.CpuMulti : r.best!.GpuGflops).Take(100).ToList();
                 return Results.Json(rows.Select((r, i) => new
                 {
-                    rank = i + 1, username = r.acc.Username, gpu = r.best!.Gpu,
+                    rank = i + 1, username = r.acc.Username, gpu = r.best!.Gpu, cpu = r.best.Cpu,
                     score = cpu ? r.best.CpuMulti : r.best.GpuGflops, isMe = r.acc == me
                 }).ToList());
             }
@@ -303,7 +303,7 @@ public static class CloudRoutes
             lock (store.Lock)
                 return Results.Json(store.Accounts.Select(a => new
                 {
-                    id = a.Id, email = a.Email, tier = a.Tier, isAdmin = a.IsAdmin,
+                    id = a.Id, email = a.Email, tier = a.Tier, isAdmin = a.IsAdmin, createdAt = a.CreatedAt.ToString("o"),
                     devices = store.Benches.Where(b => b.AccountId == a.Id).Select(b => b.DeviceId).Distinct().Count(),
                     benches = store.Benches.Count(b => b.AccountId == a.Id)
                 }).ToList());
@@ -342,7 +342,7 @@ public static class CloudRoutes
                 int pro = subs.Count(a => a.Tier == "Pro"), premium = subs.Count(a => a.Tier == "Premium");
                 return Results.Json(new
                 {
-                    subs = subs.Select(a => new { email = a.Email, tier = a.Tier }).ToList(), pro, premium,
+                    subs = subs.Select(a => new { email = a.Email, tier = a.Tier, createdAt = a.CreatedAt.ToString("o") }).ToList(), pro, premium,
                     mrr = pro * monthly.GetValueOrDefault("pro") + premium * monthly.GetValueOrDefault("premium")
                 });
             }

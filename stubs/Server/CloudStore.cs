@@ -22,7 +22,7 @@ public partial class Store
     }
 
     public record Bench(string AccountId, string DeviceId, string DeviceName, string AppVersion, DateTime CreatedAt,
-        double CpuMulti, double CpuSingle, double RamGBps, double DiskRead, double DiskWrite, double GpuGflops, string Gpu);
+        double CpuMulti, double CpuSingle, double RamGBps, double DiskRead, double DiskWrite, double GpuGflops, string Gpu, string Cpu);
 
     public class GiftCard
     {

@@ -22,6 +22,7 @@ public partial class Store
         public bool SubActive { get; set; }
         public bool SubCancelAtPeriodEnd { get; set; }
         public long SubPeriodEnd { get; set; }
+        public DateTime CreatedAt { get; } = DateTime.UtcNow;
     }
 
     public readonly object Lock = new();
