@@ -18,7 +18,8 @@ public partial class JournalView : UserControl, IRefreshable
         Loaded += (_, _) => Build();
         // The handler on the static Changed event is never removed, so each instance keeps
         // receiving rebuilds for as long as the log exists.
-        ActivityLog.Changed += Build;
+        // Services record from worker threads (QuickOptimize runs in Task.Run): the rebuild goes to the UI thread.
+        ActivityLog.Changed += () => Dispatcher.InvokeAsync(Build);
     }
 
     public void Refresh() => Build();
