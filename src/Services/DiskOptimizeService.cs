@@ -59,7 +59,7 @@ public static class DiskOptimizeService
     }
 
     /// <summary>Lettre → « SSD » / « HDD » via MSFT_Partition et MSFT_PhysicalDisk (WMI Storage).</summary>
-    static Dictionary<char, string> MediaByLetter()
+    internal static Dictionary<char, string> MediaByLetter()
     {
         var map = new Dictionary<char, string>();
         try

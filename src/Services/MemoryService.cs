@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.IO;
-using System.Management;
 using System.Runtime.InteropServices;
 
 namespace LansaNex.Services;
@@ -110,21 +109,10 @@ public static class MemoryService
     {
         try
         {
-            char letter = Path.GetPathRoot(Environment.SystemDirectory)![0];
-            using var parts = new ManagementObjectSearcher(@"root\Microsoft\Windows\Storage",
-                "SELECT DiskNumber, DriveLetter FROM MSFT_Partition");
-            foreach (ManagementObject p in parts.Get())
-            {
-                if (char.ToUpperInvariant(Convert.ToChar(p["DriveLetter"])) != char.ToUpperInvariant(letter)) continue;
-                using var disks = new ManagementObjectSearcher(@"root\Microsoft\Windows\Storage",
-                    $"SELECT MediaType FROM MSFT_PhysicalDisk WHERE DeviceId = '{Convert.ToUInt32(p["DiskNumber"])}'");
-                // MediaType : 3 = HDD, 4 = SSD, 5 = SCM, 0 = non précisé.
-                foreach (ManagementObject d in disks.Get())
-                    return Convert.ToUInt32(d["MediaType"]) == 3;
-            }
+            char letter = char.ToUpperInvariant(Path.GetPathRoot(Environment.SystemDirectory)![0]);
+            return DiskOptimizeService.MediaByLetter().TryGetValue(letter, out var kind) && kind == "HDD";
         }
-        catch { }
-        return false;
+        catch { return false; }
     }
 
     private static void EmptyWorkingSets()
