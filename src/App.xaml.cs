@@ -103,6 +103,7 @@ public partial class App : Application
     {
         // Each cleanup has its own try so a failure in one never skips the next or base.OnExit.
         try { GameSessionService.ReleaseAll(); } catch { }
+        try { OverlaySettings.Shutdown(); } catch { }
         try { TrayService.Dispose(); } catch { }
         base.OnExit(e);
     }

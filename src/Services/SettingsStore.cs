@@ -1,35 +1,26 @@
-using System.IO;
-using System.Text.Json;
-
 namespace LansaNex.Services;
 
-/// <summary>Réglages de l'application (intervalle de nettoyage RAM automatique, en minutes ; 0 = désactivé).</summary>
+/// <summary>Réglages de l'application (intervalle de nettoyage RAM automatique, en minutes ; 0 = désactivé),
+/// dans %AppData%\LansaNex\settings.json.</summary>
 public static class SettingsStore
 {
-    private static string FilePath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "LansaNex", "settings.json");
+    private const string FileName = "settings.json";
 
     public static event Action? OnAutoCleanChanged;
 
     public static int GetAutoCleanMinutes()
     {
-        try
+        int minutes = 0;
+        SettingsFile.Read(FileName, el =>
         {
-            if (!File.Exists(FilePath)) return 0;
-            var root = JsonDocument.Parse(File.ReadAllText(FilePath)).RootElement;
-            return root.TryGetProperty("AutoCleanMinutes", out var m) && m.TryGetInt32(out var v) ? v : 0;
-        }
-        catch { return 0; }
+            if (el.TryGetProperty("AutoCleanMinutes", out var m) && m.TryGetInt32(out var v)) minutes = v;
+        });
+        return minutes;
     }
 
     public static void SetAutoCleanMinutes(int minutes)
     {
-        try
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
-            File.WriteAllText(FilePath, JsonSerializer.Serialize(new { AutoCleanMinutes = minutes }));
-        }
-        catch { }
+        SettingsFile.Write(FileName, new { AutoCleanMinutes = minutes });
         OnAutoCleanChanged?.Invoke();
     }
 }
