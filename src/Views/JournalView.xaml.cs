@@ -17,8 +17,9 @@ public partial class JournalView : UserControl, IRefreshable
         InitializeComponent();
         Loaded += (_, _) => Build();
         // The handler on the static Changed event is never removed, so each instance keeps
-        // receiving rebuilds for as long as the log exists.
-        ActivityLog.Changed += Build;
+        // receiving rebuilds for as long as the log exists. Presets record from a worker thread,
+        // so the rebuild goes through the dispatcher.
+        ActivityLog.Changed += () => Dispatcher.Invoke(Build);
     }
 
     public void Refresh() => Build();
