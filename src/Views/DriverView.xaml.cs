@@ -52,8 +52,10 @@ public partial class DriverView : UserControl, IRefreshable
     // ==================== Pilotes rapides (administrés depuis le site) ====================
     private async Task LoadFastDriversAsync()
     {
-        FastPanel.Children.Clear();
         var all = await CloudService.GetDriversAsync();
+        // Cleared after the await: Loaded and Refresh both start this on each visit, and clearing
+        // before would let both calls add their rows.
+        FastPanel.Children.Clear();
         // Matching is a case-insensitive substring test against the displayed GPU name. For
         // example, with name "NVIDIA GeForce RTX 4070", a link whose Brand is "nvidia" or whose
         // Match is "rtx 40" is selected.
