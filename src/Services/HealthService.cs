@@ -231,7 +231,7 @@ public static class HealthService
             progress?.Report("Programmes au démarrage…");
             try
             {
-                int n = StartupService.GetEntries().Count;
+                int n = StartupService.GetEntries().Count(e => e.Enabled);
                 // Score steps at 4, 7 and 12 entries, but status only turns warn above 12. The
                 // suggested page appears above 7.
                 int s = n > 12 ? 50 : n > 7 ? 72 : n > 4 ? 90 : 100;

@@ -31,16 +31,18 @@ public static class StartupService
             (Environment.GetFolderPath(Environment.SpecialFolder.CommonStartup), "Tous les utilisateurs") })
         {
             if (string.IsNullOrEmpty(folder) || !Directory.Exists(folder)) continue;
-            // Only files directly in the folder are listed, so shortcuts moved into the
-            // _Valvovel-Off subfolder are never returned, even as disabled entries.
-            foreach (var file in Directory.GetFiles(folder))
+            // Files directly in the folder are active; those moved into its _Valvovel-Off
+            // subfolder are listed as disabled so they can be enabled again.
+            string offDir = Path.Combine(folder, "_Valvovel-Off");
+            foreach (var (file, on) in Directory.GetFiles(folder).Select(f => (f, true))
+                         .Concat((Directory.Exists(offDir) ? Directory.GetFiles(offDir) : Array.Empty<string>()).Select(f => (f, false))))
             {
                 string ext = Path.GetExtension(file).ToLowerInvariant();
                 string name = Path.GetFileNameWithoutExtension(file);
                 // A ".lnk" shortcut is shown with its own path under a prefix; its target is not
                 // resolved.
                 string cmd = ext == ".lnk" ? $"[raccourci] {file}" : file;
-                list.Add(new StartupEntry { Name = name, Command = cmd, Source = "StartupFolder", SourceLabel = label, Location = file });
+                list.Add(new StartupEntry { Name = name, Command = cmd, Source = "StartupFolder", SourceLabel = on ? label : label + " (désactivé)", Location = file, Enabled = on });
             }
         }
 
@@ -103,7 +105,7 @@ public static class StartupService
             Directory.CreateDirectory(off);
             string dest = Path.Combine(off, Path.GetFileName(en.Location));
             // Overwrites any file of the same name already in _Valvovel-Off.
-            if (File.Exists(en.Location)) File.Move(en.Location, dest, true);
+            if (File.Exists(en.Location)) { File.Move(en.Location, dest, true); en.Location = dest; }
         }
         else if (en.Source == "Registry")
         {
@@ -120,7 +122,7 @@ public static class StartupService
             // itself.
             string parent = Path.GetDirectoryName(Path.GetDirectoryName(en.Location)!)!;
             string dest = Path.Combine(parent, Path.GetFileName(en.Location));
-            if (File.Exists(en.Location)) File.Move(en.Location, dest, true);
+            if (File.Exists(en.Location)) { File.Move(en.Location, dest, true); en.Location = dest; }
         }
         else if (en.Source == "Registry")
         {

@@ -95,8 +95,8 @@ public partial class StartupView : UserControl, IRefreshable
 
         StatusText.Text = (enable ? "✓ Activé au démarrage : " : "✓ Désactivé : ") + en.Name;
         _ = CloudService.LogHistoryAsync("startup", enable ? "Programme activé au démarrage" : "Programme désactivé au démarrage", en.Name);
-        // The entry is not reloaded: its Location and Enabled fields still describe the state
-        // before the change, so toggling again before a refresh targets a path that has moved.
+        // The entry is not reloaded: Enable/Disable update a moved shortcut's Location, and a
+        // registry entry's key is worked out again from its value path, so toggling again works.
         tb.IsEnabled = true;
     }
 
