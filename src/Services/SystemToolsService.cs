@@ -41,7 +41,7 @@ public static class SystemToolsService
     public static Task<bool> OptimizeDrivesAsync() => RunAsync("defrag", "/C /O", 2 * 3600 * 1000);
 
     /// <summary>Réinitialise le catalogue Winsock (pris en compte au redémarrage).</summary>
-    public static Task ResetWinsockAsync() => RunAsync("netsh", "winsock reset", 30000);
+    public static Task<bool> ResetWinsockAsync() => RunAsync("netsh", "winsock reset", 30000);
 
     public static Task FlushArpAsync() => RunAsync("netsh", "interface ip delete arpcache", 30000);
 
