@@ -1,6 +1,3 @@
-using System.IO;
-using System.Text.Json;
-
 namespace LansaNex.Services;
 
 /// <summary>État de la session en cours : serveur, compte, palier et abonnement.</summary>
@@ -32,33 +29,20 @@ public static class Session
 /// <summary>Connexion persistante (« rester connecté ») : seuls le jeton et l'e-mail sont conservés.</summary>
 public static class SessionStore
 {
-    private static string FilePath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "LansaNex", "session.json");
+    private const string FileName = "session.json";
 
-    public static void Save(string? token, string? email)
-    {
-        try
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
-            File.WriteAllText(FilePath, JsonSerializer.Serialize(new { token, email }));
-        }
-        catch { }
-    }
+    public static void Save(string? token, string? email) => SettingsFile.Write(FileName, new { token, email });
 
     public static (string? token, string? email) Load()
     {
-        try
+        string? token = null, email = null;
+        SettingsFile.Read(FileName, el =>
         {
-            if (!File.Exists(FilePath)) return (null, null);
-            var root = JsonDocument.Parse(File.ReadAllText(FilePath)).RootElement;
-            return (root.TryGetProperty("token", out var t) ? t.GetString() : null,
-                    root.TryGetProperty("email", out var e) ? e.GetString() : null);
-        }
-        catch { return (null, null); }
+            if (el.TryGetProperty("token", out var t)) token = t.GetString();
+            if (el.TryGetProperty("email", out var e)) email = e.GetString();
+        });
+        return (token, email);
     }
 
-    public static void Clear()
-    {
-        try { File.Delete(FilePath); } catch { }
-    }
+    public static void Clear() => SettingsFile.Delete(FileName);
 }

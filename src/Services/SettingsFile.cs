@@ -20,6 +20,11 @@ internal static class SettingsFile
         catch { }
     }
 
+    public static void Delete(string name)
+    {
+        try { File.Delete(PathOf(name)); } catch { }
+    }
+
     public static void Read(string name, Action<JsonElement> read)
     {
         try
