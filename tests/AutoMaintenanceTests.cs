@@ -1,3 +1,4 @@
+using System.Reflection;
 using LansaNex.Services;
 
 namespace LansaNex.Tests;
@@ -29,9 +30,9 @@ public class AutoMaintenanceTests
         ScheduledOptimizeService.DoCleanup = false;
         ScheduledOptimizeService.DoMemory = false;
         ScheduledOptimizeService.IntervalDays = 3;
+        var prior = ScheduledOptimizeService.LastRun;
         Assert.StartsWith("Rien à faire", await ScheduledOptimizeService.RunAsync(false));
-        Assert.Equal(DateTime.MinValue, ScheduledOptimizeService.LastRun);
-        Assert.True(ScheduledOptimizeService.NextRun <= DateTime.Now);   // never run: due now
+        Assert.Equal(prior, ScheduledOptimizeService.LastRun);
 
         ScheduledOptimizeService.DoMemory = true;
         var before = DateTime.Now;
@@ -54,5 +55,23 @@ public class AutoMaintenanceTests
             ScheduledOptimizeService.DoCleanup, ScheduledOptimizeService.DoMemory));
         Assert.Equal(last, ScheduledOptimizeService.LastRun);
         Assert.Equal(last.AddDays(14), ScheduledOptimizeService.NextRun);
+    }
+
+    [Fact]
+    public async Task A_schedule_switched_on_and_never_run_runs_at_the_timers_first_check()
+    {
+        // As saved by Paramètres, memory only: no test removes files of this machine.
+        var dir = Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "LansaNex"));
+        File.WriteAllText(Path.Combine(dir.FullName, "schedule.json"),
+            """{"Enabled":true,"IntervalDays":7,"DoCleanup":false,"DoMemory":true,"LastRun":"0001-01-01T00:00:00"}""");
+        ScheduledOptimizeService.Start();
+        Assert.Equal(DateTime.MinValue, ScheduledOptimizeService.LastRun);
+
+        // The timer's first check, without its two minutes' wait.
+        var timer = (Timer)typeof(ScheduledOptimizeService).GetField("_timer", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+        timer.Change(TimeSpan.Zero, Timeout.InfiniteTimeSpan);
+        for (int i = 0; i < 100 && (ScheduledOptimizeService.LastRun == DateTime.MinValue || BusyState.IsBusy); i++) await Task.Delay(100);
+
+        Assert.NotEqual(DateTime.MinValue, ScheduledOptimizeService.LastRun);
     }
 }

@@ -27,7 +27,7 @@ public static class ScheduledOptimizeService
     public static void Start()
     {
         Load();
-        _timer ??= new Timer(_ => { if (Enabled && DateTime.Now >= NextRun) _ = RunAsync(true); },
+        _timer ??= new Timer(_ => { if (Enabled && NextRun <= DateTime.Now) _ = RunAsync(true); },
             null, TimeSpan.FromMinutes(2), TimeSpan.FromMinutes(30));
     }
 
