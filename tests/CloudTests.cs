@@ -211,16 +211,18 @@ public class CloudTests(StubFixture stub)
     }
 
     [Fact]
-    public async Task GetMyProfile_lowers_a_tier_the_server_no_longer_grants()
+    public async Task An_ended_gift_card_grant_answers_Free_to_the_profile_me_a_new_login_and_the_AI()
     {
         await NewAccount(admin: true);
         var code = Assert.Single(await AdminService.GenGiftcardsAsync("Premium", 7, 1));
         var (email, _) = await NewAccount();
         Assert.True((await CloudService.RedeemGiftCardAsync(code)).Ok);
         Assert.Equal("Premium", Session.Tier);
+        Assert.DoesNotContain("⚠", await CloudService.AiChatAsync("Pourquoi ma mémoire est pleine ?", ""));
 
         var acc = stub.Store.Find(email)!;
-        lock (stub.Store.Lock) stub.Store.Grants[acc.Id] = ("Premium", DateTime.UtcNow.AddMinutes(-1));
+        void End() { lock (stub.Store.Lock) { acc.Tier = "Premium"; stub.Store.Grants[acc.Id] = ("Premium", DateTime.UtcNow.AddMinutes(-1)); } }
+        End();
         int changed = 0;
         Action onChange = () => changed++;
         Session.TierChanged += onChange;
@@ -234,6 +236,15 @@ public class CloudTests(StubFixture stub)
             Assert.Equal(1, changed);
         }
         finally { Session.TierChanged -= onChange; }
+
+        End();
+        await AuthService.RefreshMeAsync();
+        Assert.Equal("Free", Session.Tier);
+        End();
+        Assert.True((await AuthService.LoginAsync(email, "motdepasse1")).Ok);
+        Assert.Equal("Free", Session.Tier);
+        End();
+        Assert.StartsWith("⚠", await CloudService.AiChatAsync("Pourquoi ma mémoire est pleine ?", ""));
     }
 
     [Fact]
@@ -248,7 +259,7 @@ public class CloudTests(StubFixture stub)
     }
 
     [Fact]
-    public async Task The_account_page_gets_plans_referral_link_and_driver_links()
+    public async Task The_account_page_gets_plans_and_the_referral_link()
     {
         await NewAccount();
         var plans = await CloudService.GetPlansAsync();
@@ -258,7 +269,20 @@ public class CloudTests(StubFixture stub)
         var r = await CloudService.GetReferralAsync();
         Assert.StartsWith(stub.Url, r!.Link);
         Assert.StartsWith(stub.Url, await CloudService.GetManageUrlAsync());
-        Assert.All(await CloudService.GetDriversAsync(), d => Assert.StartsWith("https://", d.Url));
+    }
+
+    [Fact]
+    public async Task Each_quick_driver_link_downloads_the_servers_file_under_its_own_name()
+    {
+        var links = await CloudService.GetDriversAsync();
+        Assert.NotEmpty(links);
+        foreach (var d in links)
+        {
+            var path = await DriverService.DownloadFileAsync(d.Url, new Progress<double>(), default);
+            Assert.Equal(Path.GetFileName(new Uri(d.Url).LocalPath), Path.GetFileName(path));
+            Assert.EndsWith(".exe", path);
+            Assert.Equal(await new HttpClient().GetByteArrayAsync(d.Url), await File.ReadAllBytesAsync(path));
+        }
     }
 
     [Fact]

@@ -14,8 +14,11 @@ public static class AuthRoutes
     static IResult Error(int status, string message) => Results.Json(new { error = message }, statusCode: status);
     static IResult Unauthorized() => Error(401, "Session expirée : reconnectez-vous.");
 
-    static object SessionOf(Store store, Store.Account a) =>
-        new { token = store.IssueToken(a), email = a.Email, tier = a.Tier, isAdmin = a.IsAdmin };
+    static object SessionOf(Store store, Store.Account a)
+    {
+        store.ExpireGrant(a);
+        return new { token = store.IssueToken(a), email = a.Email, tier = a.Tier, isAdmin = a.IsAdmin };
+    }
 
     public static void MapAuth(this WebApplication app, Store store)
     {

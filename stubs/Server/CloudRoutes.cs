@@ -6,12 +6,13 @@
 //   GET /api/benchmarks  GET /api/benchmarks/balance  GET /api/benchmarks/compare
 //   GET|POST /api/profile {username,isPublic}        GET /api/referral   GET /api/billing/portal
 //   POST /api/giftcards/redeem {code}                GET|POST /api/health {score}
-// Public: GET /api/leaderboard?metric=gpu|cpu, GET /api/plans, GET /api/drivers.
+// Public: GET /api/leaderboard?metric=gpu|cpu, GET /api/plans, GET /api/drivers, GET /download/drivers/{file}.
 // Admin only (403 otherwise): GET /api/admin/tickets, POST /api/admin/tickets/{id}/reply {text},
 //   POST /api/admin/tickets/{id}/status {status}, GET /api/admin/history, GET /api/admin/stats,
 //   GET /api/admin/users, DELETE /api/admin/users/{id}, POST /api/admin/users/{id}/tier {tier},
 //   GET /api/admin/payments, GET|POST /api/admin/giftcards {tier,days,quantity}, DELETE /api/admin/giftcards/{code}.
 // Referral figures stay at zero: sign-ups through a referral link are not part of this stand-in.
+using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 
@@ -40,6 +41,7 @@ public static class CloudRoutes
         store.From(req) is { } a ? f(a) : Error(401, "Session expirée : reconnectez-vous.");
 
     static string DataFile(string name) => Path.Combine(AppContext.BaseDirectory, "data", name);
+    static JsonArray DriverLinks() => JsonNode.Parse(File.ReadAllText(DataFile("drivers.json")))!.AsArray();
 
     static object TicketJson(Store.Ticket t) => new
     {
@@ -174,7 +176,6 @@ public static class CloudRoutes
         // ── Account: profile, referral, gift cards, billing, plans ──
         app.MapGet("/api/profile", (HttpRequest req) => Signed(store, req, a =>
         {
-            store.ExpireGrant(a);
             lock (store.Lock) return Results.Json(new { username = a.Username, isPublic = store.PublicProfiles.Contains(a.Id), tier = a.Tier });
         }));
         app.MapPost("/api/profile", (HttpRequest req, ProfileBody b) => Signed(store, req, a =>
@@ -207,8 +208,7 @@ public static class CloudRoutes
                 if (g.Status != "active") return Error(409, "Cette carte cadeau a déjà été utilisée.");
                 g.Status = "redeemed"; g.RedeemedEmail = a.Email;
                 // The card's tier applies for its days, added to a running grant of the same tier;
-                // an account already on a higher tier keeps it.
-                store.ExpireGrant(a);
+                // an account already on a higher tier keeps it (an ended grant was ended by Signed).
                 if (Store.Rank(g.Tier) >= Store.Rank(a.Tier))
                 {
                     var from = store.Grants.TryGetValue(a.Id, out var cur) && cur.Tier == g.Tier ? cur.Until : DateTime.UtcNow;
@@ -219,7 +219,16 @@ public static class CloudRoutes
             }
         }));
         app.MapGet("/api/plans", () => Results.Text(File.ReadAllText(DataFile("plans.json")), "application/json"));
-        app.MapGet("/api/drivers", () => Results.Text(File.ReadAllText(DataFile("drivers.json")), "application/json"));
+        // Each driver link names an installer file that this stand-in serves itself (placeholder bytes).
+        app.MapGet("/api/drivers", (HttpRequest req) =>
+        {
+            var links = DriverLinks();
+            foreach (var d in links) d!["url"] = $"{req.Scheme}://{req.Host}/download/drivers/{d["file"]}";
+            return Results.Text(links.ToJsonString(), "application/json");
+        });
+        app.MapGet("/download/drivers/{name}", (string name) => DriverLinks().Any(d => (string?)d!["file"] == name)
+            ? Results.File(Encoding.UTF8.GetBytes("Installeur de remplacement du serveur de test : " + name), "application/octet-stream", name)
+            : Results.NotFound());
 
         // ── Health score ──
         app.MapPost("/api/health", (HttpRequest req, ScoreBody b) => Signed(store, req, a =>

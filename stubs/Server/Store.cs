@@ -66,12 +66,17 @@ public partial class Store
 
     public void Revoke(string token) { lock (Lock) _tokens.Remove(token); }
 
-    /// <summary>The account behind the request's bearer token, if any.</summary>
+    /// <summary>The account behind the request's bearer token, if any, its ended gift-card grant ended.</summary>
     public Account? From(HttpRequest req)
     {
         var auth = req.Headers.Authorization.ToString();
         if (!auth.StartsWith("Bearer ", StringComparison.Ordinal)) return null;
-        lock (Lock) return _tokens.GetValueOrDefault(auth[7..].Trim());
+        lock (Lock)
+        {
+            var a = _tokens.GetValueOrDefault(auth[7..].Trim());
+            if (a != null) ExpireGrant(a);
+            return a;
+        }
     }
 
     public static string? BearerOf(HttpRequest req)
