@@ -55,8 +55,8 @@ public partial class NetworkView : UserControl
         PingBtn.IsEnabled = false;
         NetToolStatus.Text = $"Ping de {host}…";
         double ms = await NetworkService.PingAverageAsync(host, 4);
-        // An average of 0 or less is reported as no reply.
-        NetToolStatus.Text = ms > 0 ? $"✓ {host} : {ms:0} ms (moyenne)." : $"⚠ {host} ne répond pas.";
+        // A negative average (-1) is reported as no reply; 0 ms is a reply under 1 ms.
+        NetToolStatus.Text = ms >= 0 ? $"✓ {host} : {ms:0} ms (moyenne)." : $"⚠ {host} ne répond pas.";
         PingBtn.IsEnabled = true;
     }
 
@@ -139,7 +139,7 @@ public partial class NetworkView : UserControl
         var borderBrush = (Brush)FindResource("BorderBrush");
 
         // Providers are probed one after another, not in parallel, so the test takes roughly the
-        // sum of every provider's four-ping average. A result of 0 or less means no reply. That
+        // sum of every provider's four-ping average. A negative result (-1) means no reply. That
         // provider keeps "—" and can never be chosen.
         foreach (var p in _providers)
         {
@@ -148,7 +148,7 @@ public partial class NetworkView : UserControl
             // Every row is reset to the muted colour and a 1-pixel border before the winner is
             // restyled below. Without this, the highlight from an earlier run would stay on a
             // provider that is no longer the fastest.
-            _latency[p].Text = ms > 0 ? $"{ms:0} ms" : "—";
+            _latency[p].Text = ms >= 0 ? $"{ms:0} ms" : "—";
             _latency[p].Foreground = mutedBrush;
             _rows[p].BorderBrush = borderBrush;
             _rows[p].BorderThickness = new Thickness(1);
@@ -156,8 +156,8 @@ public partial class NetworkView : UserControl
             // Strict less-than keeps the first provider on a tie. That is the earliest one in the
             // list returned by GetProviders. bestMs starts at double.MaxValue, so the first
             // responding provider always wins until a faster one appears. Example: 18, 0, 12 ms
-            // selects the third provider at 12 ms.
-            if (ms > 0 && ms < bestMs) { bestMs = ms; best = p; }
+            // selects the second provider at 0 ms.
+            if (ms >= 0 && ms < bestMs) { bestMs = ms; best = p; }
         }
 
         if (best != null)
@@ -197,12 +197,12 @@ public partial class NetworkView : UserControl
         {
             double ms = await NetworkService.PingAverageAsync(p.Primary, 4);
             p.LatencyMs = ms;
-            _latency[p].Text = ms > 0 ? $"{ms:0} ms" : "—";
+            _latency[p].Text = ms >= 0 ? $"{ms:0} ms" : "—";
             _latency[p].Foreground = mutedBrush;
             _rows[p].BorderBrush = borderBrush;
             _rows[p].BorderThickness = new Thickness(1);
 
-            if (ms > 0 && ms < bestMs) { bestMs = ms; best = p; }
+            if (ms >= 0 && ms < bestMs) { bestMs = ms; best = p; }
         }
 
         // With no responding provider, nothing is applied and the DNS setting is left as it was.
