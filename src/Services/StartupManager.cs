@@ -54,9 +54,7 @@ public static class StartupService
         {
             try
             {
-                // The key is opened writable, so under HKLM without admin rights this can throw
-                // and the catch drops every machine-wide Run entry.
-                using var key = hive.OpenSubKey(runKey, true);
+                using var key = hive.OpenSubKey(runKey, false);
                 if (key is null) continue;
                 foreach (var valueName in key.GetValueNames())
                 {
@@ -140,22 +138,18 @@ public static class StartupService
         string rest = fullPath[prefix..];                   // SOFTWARE\Microsoft\...\Run-Valvovel-Off\Name
         int i = rest.LastIndexOf('\\');
         string valueName = rest[(i + 1)..];
-        try
-        {
-            string keyPath = rest[..i];
-            // Keeps the trailing backslash, so "...\CurrentVersion\Run" gives
-            // "...\CurrentVersion\" and the target sub-key name is appended directly.
-            string parentPath = keyPath[..(keyPath.LastIndexOf('\\') + 1)];
-            using var fromKey = hive.OpenSubKey(parentPath + fromSub, true);
-            // A missing source key or value makes val null, so nothing is written or deleted.
-            string? val = fromKey?.GetValue(valueName)?.ToString();
-            if (val is null) return;
-            // The value is written to the target before it is deleted from the source, so a
-            // failure in between leaves a copy in both rather than losing it. Non-string values
-            // are stored back as strings.
-            using (var toKey = hive.CreateSubKey(parentPath + toSub, true)) toKey!.SetValue(valueName, val);
-            fromKey!.DeleteValue(valueName, false);
-        }
-        catch { }
+        string keyPath = rest[..i];
+        // Keeps the trailing backslash, so "...\CurrentVersion\Run" gives
+        // "...\CurrentVersion\" and the target sub-key name is appended directly.
+        string parentPath = keyPath[..(keyPath.LastIndexOf('\\') + 1)];
+        using var fromKey = hive.OpenSubKey(parentPath + fromSub, true);
+        // A missing source key or value makes val null, so nothing is written or deleted.
+        string? val = fromKey?.GetValue(valueName)?.ToString();
+        if (val is null) return;
+        // The value is written to the target before it is deleted from the source, so a
+        // failure in between leaves a copy in both rather than losing it. Non-string values
+        // are stored back as strings.
+        using (var toKey = hive.CreateSubKey(parentPath + toSub, true)) toKey!.SetValue(valueName, val);
+        fromKey!.DeleteValue(valueName, false);
     }
 }

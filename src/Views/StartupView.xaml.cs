@@ -27,9 +27,9 @@ public partial class StartupView : UserControl, IRefreshable
         // state at that moment.
         _entries = StartupService.GetEntries();
 
-        // The status line is not updated on this path and keeps its previous text.
         if (_entries.Count == 0)
         {
+            StatusText.Text = "";
             StartupPanel.Children.Add(new TextBlock
                 { Style = (Style)FindResource("Caption"), Text = "Aucun programme de démarrage détecté.", Margin = new Thickness(2, 4, 0, 0) });
             return;
@@ -81,8 +81,9 @@ public partial class StartupView : UserControl, IRefreshable
         tb.IsEnabled = false;
         StatusText.Text = (enable ? "Activation de " : "Désactivation de ") + en.Name + "…";
 
-        // Disk and registry changes run off the UI thread. Errors are swallowed, so the success
-        // text below is shown even when the change failed.
+        // Disk and registry changes run off the UI thread. A failure is shown, the toggle goes
+        // back and nothing is logged.
+        string? err = null;
         await Task.Run(() =>
         {
             try
@@ -90,8 +91,9 @@ public partial class StartupView : UserControl, IRefreshable
                 if (enable) StartupService.Enable(en);
                 else StartupService.Disable(en);
             }
-            catch { }
+            catch (Exception ex) { err = ex.Message; }
         });
+        if (err != null) { StatusText.Text = "⚠ " + en.Name + " : " + err; tb.IsChecked = !enable; tb.IsEnabled = true; return; }
 
         StatusText.Text = (enable ? "✓ Activé au démarrage : " : "✓ Désactivé : ") + en.Name;
         _ = CloudService.LogHistoryAsync("startup", enable ? "Programme activé au démarrage" : "Programme désactivé au démarrage", en.Name);
