@@ -100,9 +100,11 @@ namespace LansaNex.Views
             // The toggle stays disabled until the background call returns, so a second click
             // cannot start a competing change on the same service.
             tb.IsEnabled = false; StatusText.Text = (disable ? "Désactivation de " : "Réactivation de ") + s.Title + "…";
-            // Errors from Disable/Enable are swallowed, so the log entry and the success message
-            // below are written even if the service change failed.
+            // Disable/Enable report no error: the start type read back tells whether the change
+            // took. A failed change is shown, the switch goes back and nothing is logged.
             await System.Threading.Tasks.Task.Run(() => { try { if (disable) ServicesService.Disable(s); else ServicesService.Enable(s); } catch { } });
+            if (s.IsDisabled != disable)
+            { tb.IsChecked = !disable; StatusText.Text = "⚠ Échec (droits administrateur ?) : " + s.Title; tb.IsEnabled = true; return; }
             // The undo action is the opposite call on the same WinService, captured by the lambda.
             if (disable) ActivityLog.Record("Service désactivé : " + s.Title, () => ServicesService.Enable(s));
             else ActivityLog.Record("Service réactivé : " + s.Title, () => ServicesService.Disable(s));
@@ -132,21 +134,25 @@ namespace LansaNex.Views
         private async void DisableSafe_Click(object sender, RoutedEventArgs e)
         {
             DisableSafeBtn.IsEnabled = false; StatusText.Text = "Désactivation des services sûrs…";
+            int failed = 0;
             await System.Threading.Tasks.Task.Run(() =>
-                { foreach (var s in _services) { if (s.Aggressive) continue; try { ServicesService.Disable(s); } catch { } } });
+                { foreach (var s in _services) { if (s.Aggressive) continue; try { ServicesService.Disable(s); } catch { } if (!s.IsDisabled) failed++; } });
             // The bulk actions change services without touching the toggles and write no log
             // entries. The switches are resynced from each service's IsDisabled afterwards.
             RefreshToggles();
-            StatusText.Text = "✓ Services sûrs désactivés."; DisableSafeBtn.IsEnabled = true;
+            StatusText.Text = failed == 0 ? "✓ Services sûrs désactivés." : $"⚠ {failed} service(s) non désactivé(s) (droits administrateur ?).";
+            DisableSafeBtn.IsEnabled = true;
         }
 
         private async void EnableAll_Click(object sender, RoutedEventArgs e)
         {
             EnableAllBtn.IsEnabled = false; StatusText.Text = "Réactivation de tous les services…";
+            int failed = 0;
             await System.Threading.Tasks.Task.Run(() =>
-                { foreach (var s in _services) { try { ServicesService.Enable(s); } catch { } } });
+                { foreach (var s in _services) { try { ServicesService.Enable(s); } catch { } if (s.IsDisabled) failed++; } });
             RefreshToggles();
-            StatusText.Text = "✓ Tous les services réactivés."; EnableAllBtn.IsEnabled = true;
+            StatusText.Text = failed == 0 ? "✓ Tous les services réactivés." : $"⚠ {failed} service(s) non réactivé(s) (droits administrateur ?).";
+            EnableAllBtn.IsEnabled = true;
         }
 
         private void RefreshToggles()
