@@ -318,16 +318,17 @@ public class CloudTests(StubFixture stub)
         ActivityLog.ClearHistory();
         var undone = new List<string>();
         foreach (var n in new[] { "a", "b", "c", "d" }) ActivityLog.Record(n, () => undone.Add(n));
-        ActivityLog.Record("e", () => throw new InvalidOperationException());
 
         Assert.True(ActivityLog.UndoLast());
         Assert.True(ActivityLog.Entries[0].Undone);
-        Assert.True(ActivityLog.UndoLast());
         Assert.Equal(["d"], undone);
+        // An undo that fails is reported, not counted, and its change stays listed as not undone.
+        ActivityLog.Record("e", () => throw new InvalidOperationException());
+        Assert.Throws<InvalidOperationException>(() => ActivityLog.UndoLast());
+        Assert.False(ActivityLog.Entries[0].Undone);
         Assert.Equal(3, ActivityLog.UndoAll());
         Assert.Equal(["d", "c", "b", "a"], undone);
-        Assert.False(ActivityLog.UndoLast());
-        Assert.All(ActivityLog.Entries, e => Assert.True(e.Undone));
+        Assert.Equal(["e"], ActivityLog.Entries.Where(e => !e.Undone).Select(e => e.Description));
         ActivityLog.ClearHistory();
     }
 }

@@ -36,8 +36,8 @@ public static class ActivityLog
         // Thanks to insertion at index 0, this is the most recent action not yet undone.
         var last = Entries.FirstOrDefault(x => !x.Undone && x.Undo != null);
         if (last is null) return false;
-        try { last.Undo!(); } catch { }
-        // Marked undone even when the undo throws, so a failing undo is never retried.
+        // An undo that throws reaches the caller and leaves its entry not undone.
+        last.Undo!();
         last.Undone = true;
         Changed?.Invoke();
         return true;
@@ -47,13 +47,12 @@ public static class ActivityLog
     public static int UndoAll()
     {
         int n = 0;
-        // Walks newest to oldest, so actions are reverted in reverse order. n counts only undos
-        // that did not throw, though every entry is marked undone.
+        // Walks newest to oldest, so actions are reverted in reverse order. Only the undos that
+        // did not throw are counted in n and marked undone.
         foreach (var e in Entries)
         {
             if (e.Undone || e.Undo is null) continue;
-            try { e.Undo(); n++; } catch { }
-            e.Undone = true;
+            try { e.Undo(); n++; e.Undone = true; } catch { }
         }
         Changed?.Invoke();
         return n;

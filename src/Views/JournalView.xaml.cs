@@ -79,8 +79,9 @@ public partial class JournalView : UserControl, IRefreshable
     private void UndoLast_Click(object sender, RoutedEventArgs e)
     {
         // UndoLast returns false when there is nothing left to undo, and that gets its own
-        // message.
-        StatusText.Text = ActivityLog.UndoLast() ? "✓ Dernière action annulée." : "Rien à annuler.";
+        // message; an undo that fails is shown with its error.
+        try { StatusText.Text = ActivityLog.UndoLast() ? "✓ Dernière action annulée." : "Rien à annuler."; }
+        catch (Exception ex) { StatusText.Text = "⚠ Annulation impossible : " + ex.Message; }
     }
 
     private void UndoAll_Click(object sender, RoutedEventArgs e)
