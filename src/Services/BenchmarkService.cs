@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Runtime.InteropServices;
 using Microsoft.Win32;
 
 namespace LansaNex.Services;
@@ -104,9 +105,8 @@ public static class BenchmarkService
             using (var fs = new FileStream(file, FileMode.Create, FileAccess.Write, FileShare.None, buf.Length, FileOptions.WriteThrough))
             {
                 long written = 0;
-                // Writes whole 16 MB blocks, so it can write up to one block more than size, while
-                // the rate still uses size.
-                while (written < size) { fs.Write(buf, 0, buf.Length); written += buf.Length; }
+                // Writes 16 MB blocks, the last one cut to what is left, so exactly size bytes.
+                while (written < size) { int n = (int)Math.Min(buf.Length, size - written); fs.Write(buf, 0, n); written += n; }
                 fs.Flush(true);
             }
             sw.Stop();
@@ -114,10 +114,15 @@ public static class BenchmarkService
             // is deleted in every case.
             write = Math.Round(size / 1048576.0 / sw.Elapsed.TotalSeconds, 0);
             // lecture séquentielle
+            // FILE_FLAG_NO_BUFFERING reads the disk, not the OS cache that still holds the file just
+            // written. It needs a buffer on a 4 KB boundary, and reading stops at the first short
+            // block, the end of the file.
+            var rbuf = GC.AllocateArray<byte>(buf.Length + 4096, pinned: true);
+            int align = (int)((4096 - Marshal.UnsafeAddrOfPinnedArrayElement(rbuf, 0) % 4096) % 4096);
             sw.Restart();
-            using (var fs = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.None, buf.Length, FileOptions.SequentialScan))
+            using (var fs = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.None, 0, (FileOptions)0x20000000))
             {
-                while (fs.Read(buf, 0, buf.Length) > 0) { }
+                while (fs.Read(rbuf, align, buf.Length) == buf.Length) { }
             }
             sw.Stop();
             read = Math.Round(size / 1048576.0 / sw.Elapsed.TotalSeconds, 0);
