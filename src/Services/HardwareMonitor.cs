@@ -36,15 +36,19 @@ public static class HardwareMonitor
             // MSAcpi_ThermalZoneTemperature : dixièmes de Kelvin
             using (var s = new ManagementObjectSearcher("root\\WMI",
                 "SELECT CurrentTemperature FROM MSAcpi_ThermalZoneTemperature"))
+            using (var zones = s.Get())
             {
-                foreach (ManagementObject m in s.Get())
+                foreach (ManagementObject m in zones)
                 {
-                    // The value is in tenths of a kelvin. For example 3132 / 10 − 273.15 = 40.05
-                    // °C.
-                    double t = Convert.ToDouble(m["CurrentTemperature"]) / 10.0 - 273.15;
-                    // Readings outside 0–130 °C are skipped as implausible, and the next thermal
-                    // zone is tried.
-                    if (t > 0 && t < 130) return t;
+                    using (m)
+                    {
+                        // The value is in tenths of a kelvin. For example 3132 / 10 − 273.15 = 40.05
+                        // °C.
+                        double t = Convert.ToDouble(m["CurrentTemperature"]) / 10.0 - 273.15;
+                        // Readings outside 0–130 °C are skipped as implausible, and the next thermal
+                        // zone is tried.
+                        if (t > 0 && t < 130) return t;
+                    }
                 }
             }
         }

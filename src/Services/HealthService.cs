@@ -201,8 +201,8 @@ public static class HealthService
             progress?.Report("Santé physique des disques (SMART)…");
             try
             {
-                // Output is "Name=Status" pairs joined by '|'. Any entry without "Healthy"
-                // (case-insensitive) marks the whole item bad.
+                // Output is "Name=Status" pairs joined by '|'. Any entry whose status is not
+                // "Healthy" (case-insensitive) marks the whole item bad.
                 var hr = Ps("$ErrorActionPreference='SilentlyContinue'; (Get-PhysicalDisk | ForEach-Object { $_.FriendlyName + '=' + $_.HealthStatus }) -join '|'");
                 hr = (hr ?? "").Trim();
                 // Empty output, such as a PowerShell failure or no disks, produces no item rather
@@ -216,7 +216,7 @@ public static class HealthService
                         var t = pv.Trim();
                         if (t.Length == 0) continue;
                         parts.Add(t);
-                        if (t.IndexOf("Healthy", StringComparison.OrdinalIgnoreCase) < 0) allOk = false;
+                        if (!t.EndsWith("=Healthy", StringComparison.OrdinalIgnoreCase)) allOk = false;
                     }
                     if (parts.Count > 0)
                         rep.Items.Add(new HealthItem { Category = "Stockage", Title = "Santé physique des disques (SMART)",

@@ -48,9 +48,10 @@ public partial class HealthView : UserControl, IRefreshable
         var progress = new Progress<string>(p => ProgText.Text = p);
         HealthReport report;
         // Any failure in the analysis falls back to a score of 0 with no items, so the gauge shows
-        // 0 and the list shows "Analyse indisponible."
+        // 0 and the list shows "Analyse indisponible."; that score is neither logged nor uploaded.
+        bool failed = false;
         try { report = await HealthService.AnalyzeAsync(progress); }
-        catch { report = new HealthReport { Overall = 0 }; }
+        catch { report = new HealthReport { Overall = 0 }; failed = true; }
 
         ProgText.Text = "";
         AnalyzeBtn.IsEnabled = true;
@@ -71,11 +72,11 @@ public partial class HealthView : UserControl, IRefreshable
         }
         // Fire-and-forget: the activity log is not awaited, so its failure or delay never blocks
         // the score upload or the trend.
-        _ = CloudService.LogHistoryAsync("health", "Bilan santé : " + report.Overall + "/100",
-                                         (warn + bad) + " point(s) à surveiller", report.Overall);
+        if (!failed) _ = CloudService.LogHistoryAsync("health", "Bilan santé : " + report.Overall + "/100",
+                                                      (warn + bad) + " point(s) à surveiller", report.Overall);
 
         // Envoi du score au site.
-        await CloudService.SendHealthScoreAsync(report.Overall);
+        if (!failed) await CloudService.SendHealthScoreAsync(report.Overall);
 
         // Courbe d'évolution du score dans le temps.
         await LoadTrendAsync();
