@@ -43,7 +43,7 @@ public static class SystemToolsService
     /// <summary>Réinitialise le catalogue Winsock (pris en compte au redémarrage).</summary>
     public static Task<bool> ResetWinsockAsync() => RunAsync("netsh", "winsock reset", 30000);
 
-    public static Task FlushArpAsync() => RunAsync("netsh", "interface ip delete arpcache", 30000);
+    public static Task<bool> FlushArpAsync() => RunAsync("netsh", "interface ip delete arpcache", 30000);
 
     private static Task<bool> RunAsync(string file, string args, int timeoutMs) =>
         Task.Run(() => ProcessRunner.Run(file, args, timeoutMs).ExitCode == 0);

@@ -269,19 +269,17 @@ public partial class SettingsView : System.Windows.Controls.UserControl
     private async void Winsock_Click(object sender, RoutedEventArgs e)
     {
         ToolStatus.Text = "Réinitialisation de Winsock…";
-        // The result is not checked, so success is reported whatever the reset returned.
-        await SystemToolsService.ResetWinsockAsync();
-        ToolStatus.Text = "✓ Winsock réinitialisé. Redémarre pour finaliser.";
-        try { _ = CloudService.LogHistoryAsync("system", "Winsock réinitialisé"); } catch { }
+        bool ok = await SystemToolsService.ResetWinsockAsync();
+        ToolStatus.Text = ok ? "✓ Winsock réinitialisé. Redémarre pour finaliser." : "⚠ Échec.";
+        if (ok) { try { _ = CloudService.LogHistoryAsync("system", "Winsock réinitialisé"); } catch { } }
     }
 
     private async void Arp_Click(object sender, RoutedEventArgs e)
     {
         ToolStatus.Text = "Vidage de la table ARP…";
-        // As with Winsock, success is reported without checking the outcome.
-        await SystemToolsService.FlushArpAsync();
-        ToolStatus.Text = "✓ Table ARP vidée.";
-        try { _ = CloudService.LogHistoryAsync("system", "Table ARP vidée"); } catch { }
+        bool ok = await SystemToolsService.FlushArpAsync();
+        ToolStatus.Text = ok ? "✓ Table ARP vidée." : "⚠ Échec.";
+        if (ok) { try { _ = CloudService.LogHistoryAsync("system", "Table ARP vidée"); } catch { } }
     }
 
     private void Startup_Click(object sender, RoutedEventArgs e)
