@@ -86,6 +86,10 @@ namespace LansaNex.Views
             // A saved tree is reused without rescanning. "Relancer l'analyse" forces a fresh scan.
             if (DiskAnalyzerService.TryLoadTree(root, out var cached, out var date) && cached != null)
             {
+                // A scan still running is cancelled and superseded, so it no longer touches the view.
+                try { _cts?.Cancel(); } catch { }
+                _gen++; _busy = false;
+                Prog.Visibility = Visibility.Collapsed; CancelBtn.Visibility = Visibility.Collapsed;
                 _root = cached; _current = cached;
                 RescanBtn.Visibility = Visibility.Visible;
                 ScanDateText.Text = "📅 Dernière analyse : " + date.ToString("dd/MM/yyyy 'à' HH:mm")

@@ -31,6 +31,8 @@ public partial class DiskOptimizeView : UserControl, IRefreshable
         var vols = DiskOptimizeService.GetVolumes();
         if (vols.Count == 0) { VolPanel.Children.Add(new TextBlock { Style = (Style)FindResource("Caption"), Text = "Aucun disque fixe détecté." }); return; }
         foreach (var v in vols) VolPanel.Children.Add(MakeRow(v));
+        // While a job runs (its cancel button shows), the new buttons stay disabled until it ends.
+        SetButtons(CancelBtn.Visibility != Visibility.Visible);
     }
 
     private Border MakeRow(DiskVolume v)
