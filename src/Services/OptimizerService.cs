@@ -28,7 +28,9 @@ namespace LansaNex.Services
             void Step(int p, string s) => progress?.Report(new OptimizeProgress { Percent = p, Step = s });
 
             Step(5, "Point de restauration…");
-            await Task.Run(() => RegistryService.CreateRestorePoint("Valvovel - Optimisation complète", out _));
+            string rpError = null;
+            if (!await Task.Run(() => RegistryService.CreateRestorePoint("Valvovel - Optimisation complète", out rpError)))
+                log.AppendLine("⚠  Aucun point de restauration : " + rpError);
 
             Step(18, "Réglages système…");
             await Task.Run(() =>

@@ -217,9 +217,9 @@ namespace LansaNex.Views
             foreach (var sw in _toggles)
             {
                 var t = (Tweak)sw.Tag;
-                // Only tweaks marked Recommended are applied. Tweaks that throw are skipped
-                // silently.
-                if (!t.Recommended) continue;
+                // Only tweaks marked Recommended and not already on are applied, so the undo below
+                // leaves the earlier ones on. Tweaks that throw are skipped silently.
+                if (!t.Recommended || t.IsApplied) continue;
                 try { RegistryService.Apply(t); sw.IsChecked = true; applied.Add(t); } catch { /* ignore */ }
             }
             // One log entry covers the whole batch, and its undo reverts only the tweaks that were
