@@ -61,10 +61,9 @@ public static class DebloatService
         using var busy = BusyState.Enter("Suppression d'une app Windows");
         // The pattern is reduced to word characters and dots before being wrapped in wildcards, so
         // it cannot break out of the PowerShell command.
-        ProcessRunner.Run("powershell", "-NoProfile -ExecutionPolicy Bypass -Command \"Get-AppxPackage *" + Regex.Replace(a.Pattern ?? "", @"[^\w.]", "") + "* | Remove-AppxPackage\"", 60000);
-        // Installed is cleared without checking the exit code, so a failed removal still reports
-        // the app as gone.
-        a.Installed = false;
+        // Installed is cleared only when PowerShell exits with 0; a failed removal exits non-zero.
+        if (ProcessRunner.Run("powershell", "-NoProfile -ExecutionPolicy Bypass -Command \"Get-AppxPackage *" + Regex.Replace(a.Pattern ?? "", @"[^\w.]", "") + "* | Remove-AppxPackage\"", 60000).ExitCode == 0)
+            a.Installed = false;
     }
 
     public static void ReinstallDefaults()

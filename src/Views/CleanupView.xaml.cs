@@ -174,7 +174,7 @@ namespace LansaNex.Views
             StatusText.Text = "Nettoyage en cours…";
 
             long freed = 0;
-            int actions = 0;
+            int actions = 0, failed = 0;
             await System.Threading.Tasks.Task.Run(() =>
             {
                 foreach (var t in _targets)
@@ -189,7 +189,7 @@ namespace LansaNex.Views
                         // = 10 MB and actions = 1.
                         if (before > 0) freed += before; else actions++;
                     }
-                    catch { }
+                    catch { failed++; }
                 }
             });
 
@@ -198,7 +198,9 @@ namespace LansaNex.Views
             foreach (var t in _targets) _sizeLabels[t].Text = "—";
             TotalText.Text = CleanupService.FormatSize(freed);
             string actionsText = actions > 0 ? $" (+ {actions} action(s) effectuée(s))." : ".";
-            StatusText.Text = $"✓ {CleanupService.FormatSize(freed)} libérés{actionsText}";
+            // A target whose measure or clean threw is counted in the status.
+            StatusText.Text = (failed > 0 ? "⚠ " : "✓ ") + $"{CleanupService.FormatSize(freed)} libérés{actionsText}"
+                              + (failed > 0 ? $" {failed} élément(s) non nettoyé(s)." : "");
             CleanBtn.IsEnabled = true;
             // Fire-and-forget history entry; the size is sent in megabytes, e.g. 52428800 bytes
             // becomes 50.0.

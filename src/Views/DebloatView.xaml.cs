@@ -21,16 +21,16 @@ namespace LansaNex.Views
         }
 
         /// <summary>
-        /// async void because it is started from event handlers; concurrent calls can interleave
-        /// and append rows twice if clicked quickly.
+        /// async void because it is started from event handlers; the panel is cleared after the
+        /// await, so concurrent calls leave only the rows of the last one to finish.
         /// </summary>
         private async void Load()
         {
             StatusText.Text = "Analyse des applications installées…";
-            AppsPanel.Children.Clear();
             // Replacing _apps drops the old DebloatApp objects, so selections made before a reload
             // are not carried over unless GetApps returns them selected.
             _apps = await Task.Run(() => DebloatService.GetApps());
+            AppsPanel.Children.Clear();
             foreach (var a in _apps) AppsPanel.Children.Add(MakeRow(a));
             int installed = _apps.Where(x => x.Installed).Count();
             StatusText.Text = $"{installed} application(s) préinstallée(s) détectée(s). Coche celles à supprimer.";
@@ -99,18 +99,21 @@ namespace LansaNex.Views
             RemoveBtn.IsEnabled = false;
             StatusText.Text = $"Suppression de {targets.Count} application(s)…";
             // The removal loop runs off the UI thread, and an exception from one app is swallowed
-            // so the remaining targets are still attempted; the success message below counts
-            // targets, not confirmed removals.
+            // so the remaining targets are still attempted; the message below counts the apps that
+            // Remove reports gone, and only those are logged.
             await Task.Run(() =>
             {
                 foreach (var t in targets)
                     try { DebloatService.Remove(t); } catch { }
             });
-            StatusText.Text = $"✓ {targets.Count} application(s) supprimée(s).";
+            var removed = targets.Where(t => !t.Installed).ToList();
+            StatusText.Text = removed.Count == targets.Count ? $"✓ {removed.Count} application(s) supprimée(s)."
+                : $"⚠ {removed.Count} application(s) supprimée(s) sur {targets.Count} (app protégée ou droits administrateur ?).";
             // The history entry is started without awaiting, so logging does not hold the button
             // disabled.
-            CloudService.LogHistoryAsync("debloat", "Suppression d'applications Windows",
-                string.Join(", ", targets.Select(t => t.Title)), targets.Count);
+            if (removed.Count > 0)
+                CloudService.LogHistoryAsync("debloat", "Suppression d'applications Windows",
+                    string.Join(", ", removed.Select(t => t.Title)), removed.Count);
             RemoveBtn.IsEnabled = true;
             // Reloading rescans installed state after removal so the status column and enabled
             // toggles reflect the new system state.
