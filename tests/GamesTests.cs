@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
 using LansaNex.Services;
@@ -135,5 +136,37 @@ public class GameLauncherTests
         var missing = GameLauncherService.Resolve(catalog.First(g => g.Id == "starfield"));
         Assert.False(missing.Ok);
         Assert.Contains("introuvable", missing.Error);
+    }
+}
+
+public class GameOptimizerTests
+{
+    [DllImport("libc")] static extern int capget(int[] header, int[] data);
+    [DllImport("libc")] static extern int capset(int[] header, int[] data);
+
+    [Fact]
+    public void A_game_is_located_past_a_folder_the_user_may_not_read()
+    {
+        var local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+        var dir = Directory.CreateDirectory(Path.Combine(local, "Riot Games", "VALORANT", "live")).FullName;
+        File.WriteAllText(Path.Combine(dir, "VALORANT-Win64-Shipping.exe"), "");
+        var locked = Directory.CreateDirectory(Path.Combine(local, "Packages")).FullName;
+        File.SetUnixFileMode(locked, UnixFileMode.None);
+        // Run as root here: this thread gives up its right to read any folder while it searches.
+        int[] header = { 0x20080522, 0 }, caps = new int[6];
+        capget(header, caps);
+        int effective = caps[0];
+        caps[0] &= ~6;
+        capset(header, caps);
+        try
+        {
+            Assert.Equal(Path.Combine(dir, "VALORANT-Win64-Shipping.exe"), GameOptimizerService.LocateExe(GameOptimizerService.GetGames().First(g => g.Id == "valorant")));
+        }
+        finally
+        {
+            caps[0] = effective;
+            capset(header, caps);
+            Directory.Delete(locked);
+        }
     }
 }

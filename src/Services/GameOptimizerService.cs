@@ -271,7 +271,8 @@ namespace LansaNex.Services
                     {
                         // The recursive scan stops at the first match, so when the same exe name
                         // exists in several folders the first root listed by GameRoots wins.
-                        var found = Directory.EnumerateFiles(root, exe, System.IO.SearchOption.AllDirectories).FirstOrDefault();
+                        // Subfolders the user may not read are skipped, not the whole root.
+                        var found = Directory.EnumerateFiles(root, exe, new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 }).FirstOrDefault();
                         if (found != null) return found;
                     }
                     catch { }
