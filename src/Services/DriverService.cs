@@ -542,14 +542,14 @@ namespace LansaNex.Services
                         if (!HasValidSignature(cabPath)) { errs.Add(d.Device + " : signature invalide"); continue; }
                         var extractDir = System.IO.Path.Combine(work, SafeName(d.Device));
                         System.IO.Directory.CreateDirectory(extractDir);
-                        ProcessRunner.Run("expand", "\"" + cabPath + "\" -F:* \"" + extractDir + "\"", 120000);
-                        var (_, pout) = ProcessRunner.Run("pnputil", "/add-driver \"" + extractDir + "\\*.inf\" /install /subdirs", 180000);
+                        if (ProcessRunner.Run("expand", "\"" + cabPath + "\" -F:* \"" + extractDir + "\"", 120000).ExitCode != 0) { errs.Add(d.Device + " : extraction impossible"); continue; }
+                        var (pcode, pout) = ProcessRunner.Run("pnputil", "/add-driver \"" + extractDir + "\\*.inf\" /install /subdirs", 180000);
+                        // pnputil answers 0, or 3010 when a reboot is needed; any other code is a failure.
+                        if (pcode != 0 && pcode != 3010) { errs.Add(d.Device + " : échec de pnputil (code " + pcode + ")"); continue; }
                         // The reboot flag is inferred from text in pnputil output in either
                         // English or French rather than from its exit code.
                         if ((pout ?? "").IndexOf("reboot", StringComparison.OrdinalIgnoreCase) >= 0 ||
                             (pout ?? "").IndexOf("redémarr", StringComparison.OrdinalIgnoreCase) >= 0) reboot = true;
-                        // Counts a driver as installed once pnputil has run, whatever its exit
-                        // code.
                         installed++;
                     }
                     catch (Exception e) { errs.Add(d.Device + " : " + e.Message); }
@@ -561,6 +561,7 @@ namespace LansaNex.Services
                 res.Ok = installed > 0;
                 res.Message = installed > 0
                     ? $"✓ {installed} pilote(s) installé(s) depuis le catalogue Microsoft." + (reboot ? " Un redémarrage est recommandé." : "")
+                      + (errs.Count > 0 ? $" ⚠ {errs.Count} échec(s) : " + errs[0] : "")
                     : "Aucun pilote n'a pu être installé." + (errs.Count > 0 ? " (" + errs[0] + ")" : "");
                 return res;
             });
