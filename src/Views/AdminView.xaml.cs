@@ -85,12 +85,12 @@ public partial class AdminView : UserControl, IRefreshable
     // ── Tickets ────────────────────────────────────────────────────────────
     private async Task LoadTickets()
     {
-        Info("Chargement des tickets…");
+        var load = Info("Chargement des tickets…");
         // Each loader clears the content twice: Info shows a loading caption, and the content is
-        // cleared again after the await. If the user switches tabs while a slower load is still
-        // pending, that loader still clears and fills ContentHost when it completes, so its
-        // results can replace those of the tab now selected.
+        // cleared again after the await. A load that another load (another tab, or a reload) has
+        // started after it drops its results, so it cannot replace those of the tab now selected.
         var (tickets, openCount) = await CloudService.GetAdminTicketsAsync();
+        if (load != _load) return;
         ContentHost.Children.Clear();
         ContentHost.Children.Add(Caption($"{tickets.Count} ticket(s)  ·  {openCount} ouvert(s)"));
         // The summary caption is added first, so an empty list shows both the counts and the empty
@@ -187,8 +187,9 @@ public partial class AdminView : UserControl, IRefreshable
     // ── Statistiques ───────────────────────────────────────────────────────
     private async Task LoadStats()
     {
-        Info("Chargement des statistiques…");
+        var load = Info("Chargement des statistiques…");
         var s = await AdminService.GetStatsAsync();
+        if (load != _load) return;
         ContentHost.Children.Clear();
         var wrap = new WrapPanel();
         wrap.Children.Add(Stat("Utilisateurs", s.Users.ToString()));
@@ -220,8 +221,9 @@ public partial class AdminView : UserControl, IRefreshable
     /// </summary>
     private async Task LoadUsers()
     {
-        Info("Chargement des utilisateurs…");
+        var load = Info("Chargement des utilisateurs…");
         var users = await AdminService.GetUsersAsync();
+        if (load != _load) return;
         ContentHost.Children.Clear();
         ContentHost.Children.Add(Caption($"{users.Count} utilisateur(s)"));
         foreach (var u in users) ContentHost.Children.Add(UserRow(u));
@@ -292,8 +294,9 @@ public partial class AdminView : UserControl, IRefreshable
     // ── Paiements ──────────────────────────────────────────────────────────
     private async Task LoadPayments()
     {
-        Info("Chargement des paiements…");
+        var load = Info("Chargement des paiements…");
         var (subs, pro, prem, mrr) = await AdminService.GetPaymentsAsync();
+        if (load != _load) return;
         ContentHost.Children.Clear();
         var wrap = new WrapPanel();
         wrap.Children.Add(Stat("Abonnés Pro", pro.ToString()));
@@ -319,8 +322,9 @@ public partial class AdminView : UserControl, IRefreshable
 
     private async Task LoadGifts()
     {
-        Info("Chargement des cartes cadeaux…");
+        var load = Info("Chargement des cartes cadeaux…");
         var (codes, total, active, used) = await AdminService.GetGiftcardsAsync();
+        if (load != _load) return;
         ContentHost.Children.Clear();
 
         var gen = new StackPanel();
@@ -353,8 +357,8 @@ public partial class AdminView : UserControl, IRefreshable
             genOut.Text = made.Count > 0 ? "✓ Généré : " + string.Join("   ", made) : "⚠ Échec de la génération.";
             // LoadGifts rebuilds the whole section, including genOut, so the generated codes
             // written just above are replaced by the fresh form once the reload finishes; the list
-            // itself will show the new codes.
-            await LoadGifts();   // recharge la liste
+            // itself will show the new codes. A failure does not reload, so its warning stays.
+            if (made.Count > 0) await LoadGifts();   // recharge la liste
         };
         row.Children.Add(genBtn);
         gen.Children.Add(row);
@@ -390,8 +394,9 @@ public partial class AdminView : UserControl, IRefreshable
     // ── Historique ─────────────────────────────────────────────────────────
     private async Task LoadHistory()
     {
-        Info("Chargement de l'historique…");
+        var load = Info("Chargement de l'historique…");
         var items = await CloudService.AdminGetHistoryAsync();
+        if (load != _load) return;
         ContentHost.Children.Clear();
         ContentHost.Children.Add(Caption($"{items.Count} événement(s) récents (tous les utilisateurs)"));
         if (items.Count == 0) { ContentHost.Children.Add(Caption("Aucune activité enregistrée.")); return; }
@@ -406,10 +411,14 @@ public partial class AdminView : UserControl, IRefreshable
     }
 
     // ── Aides d'affichage ──────────────────────────────────────────────────
-    private void Info(string text)
+    private int _load;
+
+    /// <summary>Shows the loading caption and returns the number of this load, the latest one.</summary>
+    private int Info(string text)
     {
         ContentHost.Children.Clear();
         ContentHost.Children.Add(Caption(text));
+        return ++_load;
     }
 
     /// <summary>
