@@ -227,14 +227,17 @@ public partial class GameOptimizerView : UserControl, IRefreshable
         OptBtn.IsEnabled = false;
         OptStatus.Text = "Optimisation complète de " + g.Name + "…";
         ResultPanel.Children.Clear();
+        // The user may pick another card during the awaits; only the still-selected game may add
+        // its result lines, otherwise they would land in the newer game's panel.
+        void Show(string line) { if (ReferenceEquals(_selected, g)) ResultPanel.Children.Add(MakeTip(line)); }
 
         // Réglages système, en mode agressif si Premium.
         GameOptimizeResult res = await GameOptimizerService.OptimizeAsync(g, aggressive);
-        foreach (string a in res.Applied) ResultPanel.Children.Add(MakeTip("✓ " + a));
+        foreach (string a in res.Applied) Show("✓ " + a);
 
         // Config propre au jeu.
         GameConfigService.DeepResult deep = await Task.Run(() => GameConfigService.Apply(g));
-        foreach (string a in deep.Applied) ResultPanel.Children.Add(MakeTip("✓ " + a));
+        foreach (string a in deep.Applied) Show("✓ " + a);
         // An undo entry is recorded only when the config really changed and a revert is provided.
         if (deep.Changed && deep.Revert != null)
             ActivityLog.Record("Config jeu : " + g.Name, deep.Revert);
@@ -247,14 +250,14 @@ public partial class GameOptimizerView : UserControl, IRefreshable
             try
             {
                 System.Windows.Clipboard.SetText(g.LaunchOptions);
-                ResultPanel.Children.Add(MakeTip("✓ Options de lancement copiées — colle-les dans Steam/Epic"));
+                Show("✓ Options de lancement copiées — colle-les dans Steam/Epic");
             }
             catch { }
         }
 
         // Boost de priorité en jeu (Premium, processus déjà lancé).
         if (Session.IsPremium && GameOptimizerService.BoostPriority(g))
-            ResultPanel.Children.Add(MakeTip("✓ Priorité du jeu passée en « Haute »"));
+            Show("✓ Priorité du jeu passée en « Haute »");
 
         // If the selection changed during the awaits, the status line belongs to the other game
         // and is left alone; the button is still re-enabled so it never stays greyed out.
