@@ -300,10 +300,10 @@ public partial class ProtectionView : UserControl, IRefreshable
 
     private async Task LoadExclusions()
     {
-        // The list is cleared before the await. A second call that overlaps can therefore add its
-        // rows on top, giving duplicates.
-        ExclusionList.Children.Clear();
         var list = await DefenderService.GetExclusionsAsync();
+        // Cleared after the await: a refresh and an add or remove can load at the same time, and
+        // clearing before would let both calls add their rows.
+        ExclusionList.Children.Clear();
         if (list.Count == 0)
         {
             ExclusionList.Children.Add(Caption("Aucune exclusion. (C'est très bien : n'ajoute un dossier que pour gagner en fluidité sur un jeu précis.)"));
@@ -324,13 +324,13 @@ public partial class ProtectionView : UserControl, IRefreshable
 
         var btn = new Button { Style = (Style)FindResource("GhostButton"), Height = 32, Content = "Retirer", Tag = path };
         // The path is read back from Tag. The list is reloaded whether or not the removal
-        // succeeded, and the status still says "retirée".
+        // succeeded, and the status tells which.
         btn.Click += async (_, _) =>
         {
             var p = (string)btn.Tag;
             ExclusionStatus.Text = "Retrait…";
-            await DefenderService.RemoveExclusionAsync(p);
-            ExclusionStatus.Text = "Exclusion retirée.";
+            bool ok = await DefenderService.RemoveExclusionAsync(p);
+            ExclusionStatus.Text = ok ? "✓ Exclusion retirée." : "⚠ Échec — droits administrateur requis ?";
             await LoadExclusions();
         };
         Grid.SetColumn(btn, 1);
@@ -356,8 +356,10 @@ public partial class ProtectionView : UserControl, IRefreshable
 
     private async Task LoadThreats()
     {
-        ThreatList.Children.Clear();
         var list = await DefenderService.GetThreatsAsync();
+        // Cleared after the await, so two overlapping loads (a double click, or a scan ending
+        // during a refresh) do not both add their rows.
+        ThreatList.Children.Clear();
         if (list.Count == 0)
         {
             ThreatList.Children.Add(Caption("✓ Aucune menace enregistrée sur cet ordinateur."));
@@ -401,9 +403,10 @@ public partial class ProtectionView : UserControl, IRefreshable
         ScheduleStatus.Text = "Programmation…";
         bool ok = await DefenderService.EnableScheduleAsync(t);
         ScheduleStatus.Text = ok ? $"✓ Analyse rapide quotidienne programmée à {t}." : "Échec — droits administrateur requis ?";
-        // The reload decides whether the Disable button is visible. Its success text is then
-        // overwritten by the generic "active" message.
-        await LoadSchedule();
+        // After a success the reload decides whether the Disable button is visible, and its
+        // generic "active" message replaces the success text. A failure changed nothing, so it
+        // is not reloaded and its message stays.
+        if (ok) await LoadSchedule();
     }
 
     private async void DisableSchedule_Click(object sender, RoutedEventArgs e)
