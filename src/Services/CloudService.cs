@@ -223,9 +223,9 @@ public static class CloudService
     public static async Task<List<Ticket>> GetMyTicketsAsync() =>
         SignedIn ? await GetAsync<List<Ticket>>("/api/tickets") ?? new() : new();
 
-    public static async Task ReplyTicketAsync(string ticketId, string text)
+    public static async Task<bool> ReplyTicketAsync(string ticketId, string text)
     {
-        if (SignedIn) await PostAsync($"/api/tickets/{Id(ticketId)}/reply", new { text });
+        return SignedIn && await PostAsync($"/api/tickets/{Id(ticketId)}/reply", new { text });
     }
 
     /// <summary>Admin : tous les tickets et le nombre de tickets ouverts.</summary>
@@ -235,9 +235,9 @@ public static class CloudService
         return page is null ? (new List<Ticket>(), 0) : (page.Tickets, page.Open);
     }
 
-    public static async Task AdminReplyTicketAsync(string ticketId, string text)
+    public static async Task<bool> AdminReplyTicketAsync(string ticketId, string text)
     {
-        if (SignedIn) await PostAsync($"/api/admin/tickets/{Id(ticketId)}/reply", new { text });
+        return SignedIn && await PostAsync($"/api/admin/tickets/{Id(ticketId)}/reply", new { text });
     }
 
     /// <summary>status : "open" ou "closed".</summary>

@@ -131,14 +131,15 @@ public partial class AdminView : UserControl, IRefreshable
         var send = new Button { Style = (Style)FindResource("NeonButton"), Height = 34 };
         send.Content = "Répondre";
         // Blank or whitespace-only replies are ignored. The button is disabled before the call to
-        // block double sends, and it is never re-enabled here because LoadTickets rebuilds every
-        // card, including a fresh button.
+        // block double sends. After a sent reply LoadTickets rebuilds every card, including a
+        // fresh button; a failed one re-enables the button and keeps the typed text.
         send.Click += async (_, _) =>
         {
             var text = (reply.Text ?? "").Trim();
             if (text.Length < 1) return;
             send.IsEnabled = false;
-            await CloudService.AdminReplyTicketAsync(t.Id, text);
+            bool ok = await CloudService.AdminReplyTicketAsync(t.Id, text);
+            if (!ok) { send.IsEnabled = true; send.Content = "⚠ Échec de l'envoi — réessayer"; return; }
             await LoadTickets();
         };
         row.Children.Add(send);

@@ -129,16 +129,17 @@ public partial class SupportView : UserControl, IRefreshable
             HorizontalAlignment = HorizontalAlignment.Left
         };
         // Closes over this ticket's Id and its own reply box. Replies under 2 characters after
-        // trimming are ignored. The result of the send is not checked, and the reload rebuilds
-        // every card, which also clears the reply box.
+        // trimming are ignored. A sent reply reloads the list, which rebuilds every card and so
+        // clears the reply box; a failed one is reported on the button and keeps the typed text.
         replyBtn.Click += async (_, _) =>
         {
             string text = (replyBox.Text ?? "").Trim();
             // The button stays enabled here, so a too-short reply gives no feedback.
             if (text.Length < 2) return;
             replyBtn.IsEnabled = false;
-            await CloudService.ReplyTicketAsync(t.Id, text);
+            bool ok = await CloudService.ReplyTicketAsync(t.Id, text);
             replyBtn.IsEnabled = true;
+            if (!ok) { replyBtn.Content = "⚠ Échec de l'envoi — réessayer"; return; }
             await LoadTickets();
         };
         body.Children.Add(replyBtn);
