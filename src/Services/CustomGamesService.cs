@@ -30,22 +30,22 @@ public static class CustomGamesService
         catch { return new List<CustomGame>(); }
     }
 
-    public static void Save(List<CustomGame> list)
+    public static bool Save(List<CustomGame> list)
     {
-        // Write errors are swallowed, so callers cannot tell whether the list was persisted.
-        try { System.IO.Directory.CreateDirectory(Dir); System.IO.File.WriteAllText(FilePath, JsonSerializer.Serialize(list, new JsonSerializerOptions { WriteIndented = true })); } catch { }
+        // Write errors are not thrown; the result tells whether the list was persisted.
+        try { System.IO.Directory.CreateDirectory(Dir); System.IO.File.WriteAllText(FilePath, JsonSerializer.Serialize(list, new JsonSerializerOptions { WriteIndented = true })); return true; } catch { return false; }
     }
 
     /// <summary>
     /// Each call reads, appends and rewrites the whole file; concurrent calls can overwrite each
-    /// other's changes.
+    /// other's changes. Throws IOException when the file cannot be written (locked, disk full).
     /// </summary>
     public static CustomGame Add(string name, string path, string args)
     {
         var list = List();
         var g = new CustomGame { Name = name, Path = path, Args = args ?? "" };
         list.Add(g);
-        Save(list);
+        if (!Save(list)) throw new IOException("Liste des jeux ajoutés non enregistrée.");
         return g;
     }
 

@@ -167,7 +167,8 @@ public partial class GamesLauncherView : UserControl, IRefreshable
         if (dlg.ShowDialog() != true) return;
         string name = System.IO.Path.GetFileNameWithoutExtension(dlg.FileName);
         // The display name is the file name without its extension, and arguments start out empty.
-        CustomGamesService.Add(name, dlg.FileName, "");
+        try { CustomGamesService.Add(name, dlg.FileName, ""); }
+        catch (System.IO.IOException) { LauncherStatus.Text = $"⚠ « {name} » n'a pas pu être enregistré (fichier verrouillé ou disque plein ?)."; return; }
         LauncherStatus.Text = $"✓ « {name} » ajouté.";
         Build(false);
     }
