@@ -393,9 +393,11 @@ public static class NetworkService
                             {
                                 using var content = new ByteArrayContent(chunk);
                                 using var resp = await Http.PostAsync("https://speed.cloudflare.com/__up", content, upMeasure.Token);
-                                // A chunk is counted only after its POST completes. A request cut
-                                // off at the 8 s limit adds nothing, so with slow links the result
-                                // rounds down by whole chunks.
+                                // A chunk is counted only after its POST completes and is accepted;
+                                // a refused one ends this uploader. A request cut off at the 8 s
+                                // limit adds nothing, so with slow links the result rounds down by
+                                // whole chunks.
+                                resp.EnsureSuccessStatusCode();
                                 Interlocked.Add(ref upBytes, chunk.Length);
                             }
                         }

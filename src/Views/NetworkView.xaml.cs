@@ -126,6 +126,9 @@ public partial class NetworkView : UserControl
     // Teste la latence de chaque DNS (lecture seule) et met en avant le plus rapide
     private async void TestDns_Click(object sender, RoutedEventArgs e)
     {
+        // Both DNS buttons are disabled together, as in AutoDns_Click, so the two probe loops
+        // never run over the same rows at once.
+        AutoDnsBtn.IsEnabled = false;
         TestDnsBtn.IsEnabled = false;
         DnsStatus.Text = "Test de latence en cours…";
 
@@ -172,6 +175,7 @@ public partial class NetworkView : UserControl
             DnsStatus.Text = "⚠ Aucun DNS n'a répondu (connexion ?).";
         }
 
+        AutoDnsBtn.IsEnabled = true;
         TestDnsBtn.IsEnabled = true;
     }
 
