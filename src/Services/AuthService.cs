@@ -116,7 +116,7 @@ public static class AuthService
             await http.PostAsJsonAsync("/api/logout", new { });
         }
         catch { }
-        Session.Token = null; Session.Email = null; Session.Tier = "Free"; Session.IsAdmin = false;
+        Session.Token = null; Session.Email = null; Session.Username = null; Session.Tier = "Free"; Session.IsAdmin = false;
         SessionStore.Clear();
     }
 

@@ -182,9 +182,10 @@ public static class DefenderService
     {
         var res = new ScanResult();
         // ScanType 1 is quick, 2 full and 3 a custom path; any unrecognised type runs a quick
-        // scan.
+        // scan. A trailing backslash (a drive root such as C:\) is doubled so it does not escape
+        // the closing quote.
         string args = type == "Full" ? "-Scan -ScanType 2"
-            : type == "Folder" ? "-Scan -ScanType 3 -File \"" + path + "\""
+            : type == "Folder" ? "-Scan -ScanType 3 -File \"" + path + (path?.EndsWith('\\') == true ? "\\" : "") + "\""
             : "-Scan -ScanType 1";
         try
         {
