@@ -469,7 +469,7 @@ namespace LansaNex.Services
             {
                 var results = new List<CatalogDriver>();
                 var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                int queries = 0;
+                int queries = 0, failed = 0;
 
                 foreach (var t in DetectTargets())
                 {
@@ -481,7 +481,7 @@ namespace LansaNex.Services
                     // increment, so exactly 25 queries can run.
                     if (queries++ >= 25) break;
                     List<CatalogDriver> cand;
-                    try { cand = await QueryCatalogAsync(q); } catch { continue; }
+                    try { cand = await QueryCatalogAsync(q); } catch { failed++; continue; }
                     if (cand.Count == 0) continue;
 
                     // Picks the newest entry by date, breaking ties by numeric version;
@@ -503,6 +503,9 @@ namespace LansaNex.Services
                         results.Add(best);
                     }
                 }
+                // Nothing found while catalogue queries failed (offline, catalogue down) is an
+                // error, not "no newer driver".
+                if (results.Count == 0 && failed > 0) throw new HttpRequestException(failed + " recherche(s) sans réponse");
                 return results;
             });
         }

@@ -251,10 +251,16 @@ public partial class DriverView : UserControl, IRefreshable
         _catalogFound = new();
         WuStatus.Text = "Valvovel détecte votre matériel et cherche les pilotes… (cela peut prendre jusqu'à 1 minute)";
 
-        // Any exception from the catalogue search is handled exactly like "no newer driver": an
-        // empty list and the platform-tool fallback.
+        // A failed catalogue search is reported as such, with the platform-tool fallback; it is
+        // not taken for "no newer driver".
         try { _catalogFound = await DriverService.SearchCatalogDriversAsync(); }
-        catch { _catalogFound = new(); }
+        catch (Exception ex)
+        {
+            WuStatus.Text = "⚠ Impossible de joindre le catalogue Microsoft (" + ex.Message + "). Vous pouvez passer par l'outil de votre constructeur :";
+            ShowPlatformFallback();
+            SearchWuBtn.IsEnabled = true;
+            return;
+        }
 
         if (_catalogFound.Count == 0)
         {
