@@ -152,7 +152,8 @@ public class GameOptimizerTests
         File.WriteAllText(Path.Combine(dir, "VALORANT-Win64-Shipping.exe"), "");
         var locked = Directory.CreateDirectory(Path.Combine(local, "Packages")).FullName;
         File.SetUnixFileMode(locked, UnixFileMode.None);
-        // Run as root here: this thread gives up its right to read any folder while it searches.
+        // The tests run as root here: while it searches, this thread drops its right to read any
+        // folder (CAP_DAC_OVERRIDE, CAP_DAC_READ_SEARCH), so the locked folder refuses it as it would a user.
         int[] header = { 0x20080522, 0 }, caps = new int[6];
         capget(header, caps);
         int effective = caps[0];
