@@ -182,12 +182,12 @@ public static class BenchmarkService
             // BenchCpuM marks a saved baseline; without it there is no baseline and null is
             // returned.
             if (k?.GetValue("BenchCpuM") == null) return null;
-            return new BenchResult { CpuMulti = P(k, "BenchCpuM"), CpuSingle = P(k, "BenchCpuS"), RamGBps = P(k, "BenchRam"), DiskWriteMBps = P(k, "BenchDiskW"), DiskReadMBps = P(k, "BenchDiskR"), GpuGFlops = P(k, "BenchGpu") };
+            return new BenchResult { CpuMulti = ReadDouble(k, "BenchCpuM"), CpuSingle = ReadDouble(k, "BenchCpuS"), RamGBps = ReadDouble(k, "BenchRam"), DiskWriteMBps = ReadDouble(k, "BenchDiskW"), DiskReadMBps = ReadDouble(k, "BenchDiskR"), GpuGFlops = ReadDouble(k, "BenchGpu") };
         }
         catch { return null; }
     }
 
-    private static double P(RegistryKey k, string name)
+    private static double ReadDouble(RegistryKey k, string name)
     {
         // An unparsable or missing value yields 0.
         double.TryParse(k.GetValue(name)?.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out var v);
