@@ -279,7 +279,7 @@ public static class DefenderService
 
     // ---------- Planification ----------
 
-    public static Task<bool> IsScheduledAsync() => Task.Run(() => ProcessRunner.Run("schtasks", "/Query /TN \"" + TaskName + "\"", 10000).Item1 == 0);
+    public static Task<bool> IsScheduledAsync() => Task.Run(() => ProcessRunner.Run("schtasks", "/Query /TN \"" + TaskName + "\"", 10000).ExitCode == 0);
 
     /// <summary>
     /// Only H:MM or HH:MM shapes are accepted; an invalid time returns false without calling
@@ -287,7 +287,7 @@ public static class DefenderService
     /// </summary>
     public static Task<bool> EnableScheduleAsync(string hhmm) => Task.Run(() =>
         Regex.IsMatch(hhmm ?? "", @"^\d{1,2}:\d{2}$") &&
-        ProcessRunner.Run("schtasks", "/Create /SC DAILY /TN \"" + TaskName + "\" /TR \"powershell -NoProfile -WindowStyle Hidden -Command Start-MpScan -ScanType QuickScan\" /ST " + hhmm + " /F", 15000).Item1 == 0);
+        ProcessRunner.Run("schtasks", "/Create /SC DAILY /TN \"" + TaskName + "\" /TR \"powershell -NoProfile -WindowStyle Hidden -Command Start-MpScan -ScanType QuickScan\" /ST " + hhmm + " /F", 15000).ExitCode == 0);
 
-    public static Task<bool> DisableScheduleAsync() => Task.Run(() => ProcessRunner.Run("schtasks", "/Delete /TN \"" + TaskName + "\" /F", 10000).Item1 == 0);
+    public static Task<bool> DisableScheduleAsync() => Task.Run(() => ProcessRunner.Run("schtasks", "/Delete /TN \"" + TaskName + "\" /F", 10000).ExitCode == 0);
 }
