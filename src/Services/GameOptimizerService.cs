@@ -458,7 +458,6 @@ namespace LansaNex.Services
                 // power plan was changed.
                 if (undos.Count > 0)
                 {
-                    bool agg = aggressive;
                     r.Revert = () =>
                     {
                         // Each undo runs on its own, so one failing restore does not stop the
@@ -466,7 +465,7 @@ namespace LansaNex.Services
                         foreach (var u in undos) { try { u(); } catch { } }
                         try { PowerService.SetBalanced(); } catch { }
                     };
-                    ActivityLog.Record("Optimisation jeu : " + p.Name + (agg ? " (agressif)" : ""), r.Revert);
+                    ActivityLog.Record("Optimisation jeu : " + p.Name + (aggressive ? " (agressif)" : ""), r.Revert);
                 }
                 // Ok means at least one labelled step went through, not that every step did.
                 r.Ok = r.Applied.Count > 0;

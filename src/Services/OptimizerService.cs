@@ -75,8 +75,7 @@ namespace LansaNex.Services
             log.AppendLine($"•  {CleanupService.FormatSize(freedDisk)} d'espace disque libéré");
 
             Step(92, "Mémoire vive…");
-            long freedRam = 0;
-            freedRam = await Task.Run(() => MemoryService.Clean(true, true, true, false));
+            long freedRam = await Task.Run(() => MemoryService.Clean(true, true, true, false));
             log.AppendLine($"•  {freedRam} Mo de RAM libérés");
 
             ActivityLog.Record(
