@@ -13,7 +13,7 @@ namespace LansaNex
         public SplashWindow()
         {
             InitializeComponent();
-            VersionLabel.Text = "v1.4.0 • by Valvovel";
+            VersionLabel.Text = $"v{AppVersion.Current} • by Valvovel";
             // The async lambda returns void, so RunAsync must catch its own errors; an unhandled
             // one would crash the dispatcher.
             Loaded += async (s, e) => await RunAsync();

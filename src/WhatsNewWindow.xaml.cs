@@ -23,9 +23,7 @@ public partial class WhatsNewWindow : Window
 
         if (onlyLatest)
         {
-            // The version is written into the text here and does not come from Changelog.Latest,
-            // so both must be updated on each release.
-            TitleLabel.Text = "Quoi de neuf en 1.4.0 ?";
+            TitleLabel.Text = $"Quoi de neuf en {Changelog.Latest?.Version} ?";
             SubtitleLabel.Text = Changelog.Latest?.Headline ?? "";
             FootLabel.Text = "Retrouvez l'historique complet dans l'onglet À propos.";
         }
@@ -33,8 +31,7 @@ public partial class WhatsNewWindow : Window
         {
             TitleLabel.Text = "Historique des versions";
             SubtitleLabel.Text = "Tout ce qui a changé dans LansaNex, de la première version à aujourd'hui.";
-            // The same version string also appears in AboutView and must be kept in step with it.
-            FootLabel.Text = "Version installée : 1.4.0";
+            FootLabel.Text = $"Version installée : {AppVersion.Current}";
         }
 
         List<ReleaseNote> releases;

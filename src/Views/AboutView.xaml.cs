@@ -9,7 +9,7 @@ public partial class AboutView : UserControl
     public AboutView()
     {
         InitializeComponent();
-        VersionLabel.Text = "Version 1.4.0  •  pour Windows 10 / 11 (x64)";
+        VersionLabel.Text = $"Version {LansaNex.Services.AppVersion.Current}  •  pour Windows 10 / 11 (x64)";
     }
 
     private void ChangelogBtn_Click(object sender, RoutedEventArgs e) => Open(onlyLatest: false);

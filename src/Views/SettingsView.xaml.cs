@@ -16,7 +16,7 @@ public partial class SettingsView : System.Windows.Controls.UserControl
     public SettingsView()
     {
         InitializeComponent();
-        VersionLabel.Text = "Version 1.4.0 • Windows 10/11 (x64) • by Valvovel";
+        VersionLabel.Text = $"Version {AppVersion.Current} • Windows 10/11 (x64) • by Valvovel";
         // Work is deferred to Loaded because the swatches and interval buttons look up theme
         // resources and read stored settings; it runs on every Loaded, so each build clears its
         // panel first.
