@@ -111,11 +111,11 @@ namespace LansaNex
                     // between reads the last good values are shown again.
                     if (_tick % 4 == 0)
                     {
-                        var (use, dgpu, ok) = HardwareMonitor.GetGpuStats();
+                        var (use, temp, ok) = HardwareMonitor.GetGpuStats();
                         if (ok)            // ne touche jamais sans valeur valide
                         {
                             _gpuUsage = use;
-                            _gpuTemp = dgpu;
+                            _gpuTemp = temp;
                         }
                     }
                     // A zero temperature means no valid reading yet, so a dash is shown instead of

@@ -53,7 +53,7 @@ namespace LansaNex.Views
             {
                 var g = HardwareMonitor.GetGpuStats();
                 double t = HardwareMonitor.GetCpuTemp();
-                return (g.Item1, g.Item2, g.Item3, t);
+                return (g.GpuUsage, g.GpuTemp, g.Available, t);
             });
 
             MonCpuUsage.Text = $"{cpu:0} %";

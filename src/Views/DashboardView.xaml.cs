@@ -81,8 +81,8 @@ namespace LansaNex.Views
             NetText.Text = $"↓ {down:0.0}  ↑ {up:0.0} Mbps";
 
             // Uptime
-            var up2 = SystemMonitor.GetUptime();
-            UptimeText.Text = up2.Days > 0 ? $"{up2.Days}j {up2.Hours}h {up2.Minutes}m" : $"{up2.Hours}h {up2.Minutes}m";
+            var uptime = SystemMonitor.GetUptime();
+            UptimeText.Text = uptime.Days > 0 ? $"{uptime.Days}j {uptime.Hours}h {uptime.Minutes}m" : $"{uptime.Hours}h {uptime.Minutes}m";
 
             // Graphique CPU + RAM
             Push(_cpuHist, cpu);
