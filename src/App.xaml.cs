@@ -11,8 +11,8 @@ public partial class App : Application
         base.OnStartup(e);
         // Vrai si le raccourci Windows (démarrage auto) demande l'ouverture réduite.
         bool startMinimized = e.Args != null &&
-            System.Linq.Enumerable.Any(e.Args, a => a.Equals("--minimized", System.StringComparison.OrdinalIgnoreCase)
-                                                 || a.Equals("/tray", System.StringComparison.OrdinalIgnoreCase));
+            e.Args.Any(a => a.Equals("--minimized", StringComparison.OrdinalIgnoreCase)
+                        || a.Equals("/tray", StringComparison.OrdinalIgnoreCase));
         // Appliquer le thème choisi AVANT d'afficher la première fenêtre (sinon elle
         // s'ouvre brièvement en teinte claire).
         ThemeService.LoadAndApply();

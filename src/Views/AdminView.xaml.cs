@@ -64,17 +64,17 @@ public partial class AdminView : UserControl, IRefreshable
     private void BuildSubNav()
     {
         SubNav.Children.Clear();
-        foreach (var (Tag, Label) in Sections)
+        foreach (var (tag, label) in Sections)
         {
-            var active = Tag == _section;
+            var active = tag == _section;
             var b = new Button
             {
                 Style = (Style)FindResource(active ? "NeonButton" : "GhostButton"),
                 Height = 38,
             };
-            b.Content = Label;
+            b.Content = label;
             b.Margin = new Thickness(0, 0, 10, 10);
-            b.Tag = Tag;
+            b.Tag = tag;
             // The section key is read back from the clicked button's Tag rather than from the loop
             // variable; switching tabs calls Render, which rebuilds this whole tab row.
             b.Click += (s, _) => { _section = (string)((Button)s).Tag; Render(); };

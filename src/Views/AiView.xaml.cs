@@ -121,11 +121,9 @@ namespace LansaNex.Views
             SynthCard.Visibility = Visibility.Visible;
 
             // actions : extraites du rapport (ligne « ACTIONS: a, b »), sinon celles du diagnostic
-            var extracted = ExtractAiActions(res.Report);
-            // This is the report with its ACTIONS line removed. The same stripped text feeds both
-            // the display and the chat context.
-            var reportText = extracted.report;
-            var shown = extracted.actions;
+            // reportText is the report with its ACTIONS line removed. The same stripped text feeds
+            // both the display and the chat context.
+            var (reportText, shown) = ExtractAiActions(res.Report);
             // Actions parsed from the report take priority. The diagnostic's own list is used only
             // when none were recognised.
             RenderActions(shown.Count > 0 ? shown : res.Actions);
@@ -152,14 +150,13 @@ namespace LansaNex.Views
             {
                 var history = await CloudService.GetActivityHistoryAsync();
                 // score IA persisté côté cloud (diag_score), un seul par diagnostic
-                var pts = history
+                prior = history
                     .Where(h => h.Type == "diag_score" && h.Value.HasValue)
                     .Select(h => new { score = (int)Math.Round(h.Value!.Value), at = ParseUtc(h.CreatedAt) })
                     .Where(x => (DateTime.UtcNow - x.at).TotalMinutes > 2)   // exclut le record qu'on vient d'écrire
                     .OrderBy(x => x.at)
                     .Select(x => Math.Max(0, Math.Min(100, x.score)))
                     .ToList();
-                prior = pts;
             }
             catch { /* pas de réseau : juste le point courant */ }
 
@@ -582,7 +579,7 @@ namespace LansaNex.Views
                 };
                 // The action key travels in the button's Tag, so the handler reads it from the
                 // clicked button rather than capturing the loop variable.
-                btn.Click += (_, __) => RunAction((string)((Button)_).Tag);
+                btn.Click += (s, _) => RunAction((string)((Button)s).Tag);
                 ActionsPanel.Children.Add(btn);
             }
             ActionsCard.Visibility = Visibility.Visible;
