@@ -18,7 +18,7 @@ public partial class GameOptimizerView : UserControl, IRefreshable
     public GameOptimizerView()
     {
         InitializeComponent();
-        Loaded += (_, _) => { Build(); SessionLoaded(); };
+        Loaded += (_, _) => { Build(); LoadSession(); };
         Unloaded += (_, _) => GameSessionService.SessionChanged -= OnSessionChanged;
     }
 
@@ -26,7 +26,7 @@ public partial class GameOptimizerView : UserControl, IRefreshable
 
     private bool _sessLoading;
 
-    private void SessionLoaded()
+    private void LoadSession()
     {
         // Setting IsChecked here must not be treated as a user action; the Click handlers check
         // this flag and skip saving while it is set.
